@@ -1,0 +1,18 @@
+using System;
+using System.Text.RegularExpressions;
+
+namespace BLL.Helpers
+{
+    public static class LinqHelper
+    {
+        public static bool Like(this string value, string term)
+        {
+            // Only "*" acts as a wildcard; every other regex character in term keeps its regex
+            // meaning and is not escaped, and the whole value must match because of the anchors.
+            var wildcard = new Regex(string.Format("^{0}$", term.Replace("*", ".*")), RegexOptions.IgnoreCase);
+            // A null value is matched as an empty string, so a term of "*" still matches it.
+            return wildcard.IsMatch(value ?? string.Empty);
+        }
+
+    }
+}
