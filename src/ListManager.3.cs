@@ -1,8 +1,6 @@
 using MCMS.Common;
 using MCMS.Common.Result;
 using MCMS.Common.Models.DbModels;
-using MCMS.Operation.Services;
-using MCMS.DAL;
 using System.Linq;
 using System;
 using System.Data.SqlClient;
@@ -10,14 +8,10 @@ using System.Data;
 using System.Text;
 using System.Web;
 using MCMS.Common.Models.ViewModels;
-using MCMS.AdminNotification.Manager;
 using System.Collections.Specialized;
-using MCMS.BOL.Utilities;
 using Omu.ValueInjecter;
 using System.Collections.Generic;
 using System.Transactions;
-using MCMS.BOL.OmuModels;
-using MCMS.AdminLogging.Managers;
 
 
 namespace BLL

@@ -19,7 +19,6 @@ using Omu.ValueInjecter;
 using System.Web.Hosting;
 using System.IO;
 using System.Text;
-using MCMS.Common.Component;
 using MCMS.Common.Models.Enumeration;
 
 

@@ -11,7 +11,6 @@ using BLL.Helpers;
 using ExpressionEvaluator;
 using MCMS.BOL;
 using MCMS.Common.Exceptions;
-using MCMS.Common.Models.DAC;
 using MCMS.Common.Models.DbModels;
 using MCMS.Common.Models.Enumeration;
 using MCMS.Common.Models.ViewModels;

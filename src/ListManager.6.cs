@@ -1,8 +1,6 @@
 using MCMS.BOL;
 using MCMS.Common.Models.DbModels;
 using MCMS.Common.Models.ViewModels;
-using MCMS.Common.Models.ViewModels.FileManager;
-using MCMS.Common.Models.ViewModels.umbraco;
 using MCMS.Common.Result;
 using MCMS.Common.Runtime.EventChange;
 using Omu.ValueInjecter;

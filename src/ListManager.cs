@@ -5,14 +5,10 @@ using System.Linq;
 using MCMS.Common.Models.DbModels;
 using MCMS.Common.ControlTypes;
 using MCMS.Common.Models.ViewModels;
-using Omu.ValueInjecter.Injections;
 using Omu.ValueInjecter;
 using MCMS.BOL;
-using MCMS.Common.Logging;
-using MCMS.Common.CacheService;
 using MCMS.Common.Exceptions;
 using MCMS.Common.Extension;
-using MCMS.Common.Models.Filters;
 using System.Transactions;
 
 namespace BLL

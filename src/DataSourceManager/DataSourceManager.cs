@@ -1,7 +1,5 @@
 using System.Collections.Specialized;
 using System.Linq.Expressions;
-using BLL.ListManager;
-using MCMS.BOL.DataSourceManager;
 using MCMS.Common;
 using MCMS.Common.Extension;
 using MCMS.Common.Helper;
@@ -21,10 +19,8 @@ using MCMS.BOL;
 using MCMS.Common.Exceptions;
 using MCMS.Common.Json;
 using MCMS.Common.Models.ViewModels;
-using MCMS.Common.Models.ViewModels.FormBuilder;
 using MCMS.Common.Result;
 using System.Text.RegularExpressions;
-using Result = MCMS.Common.Result.Result;
 using ResultType = MCMS.Common.Result.ResultType;
 using MCMS.Common.Models.DbModels;
 using System.Transactions;
@@ -40,7 +36,7 @@ namespace BLL.DataSourceManager
         /// </summary>
         private static System.Data.DataTable AssistedLink(System.Data.DataTable dataTable)
         {
-            var listCahce = ListManager.ListManager.GetAllList();
+            var listCahce = ListManager.GetAllList();
             // Only lists of type 3 supply link targets. Each is queried for its Slug and Value
             // columns, read as Key and Value.
             var linkableList = listCahce.Where(i => i.Type == 3).ToList();

@@ -3,11 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using MCMS.Common.Extension;
-using MCMS.Common.Enum;
 using System.Collections.Specialized;
 using MCMS.Common.Models.ViewModels;
 using MCMS.Common.Result;
-using BOL;
 using System.Data.Entity;
 using DbExtensions;
 

@@ -6,7 +6,6 @@ using MCMS.Common.Models.ViewModels;
 using MCMS.Common.Result;
 using DbExtensions;
 using MCMS.Common.Extension;
-using MCMS.Common.Bll;
 using MCMS.Common;
 using MCMS.Common.Exceptions;
 using System.Text.RegularExpressions;

@@ -5,7 +5,6 @@ using System.Data;
 using System.Linq;
 using System.Text;
 using System.Web;
-using BLL.ListManager;
 using DbExtensions;
 using MCMS.Common;
 using MCMS.Common.Cache;
@@ -63,7 +62,7 @@ namespace BLL.DataSourceManager
                     }
                 }
 
-                var lists = ListManager.ListManager.GetAllList().ToList();
+                var lists = ListManager.GetAllList().ToList();
                 CacheManager.GetInstance().Set(ListKey, lists);
 
                 return lists;

@@ -1,0 +1,11 @@
+using System;
+
+namespace MCMS.Common.Exceptions
+{
+    public class McmsException : Exception
+    {
+        public McmsException(string message) : base(message)
+        {
+        }
+    }
+}
