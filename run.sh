@@ -18,7 +18,8 @@ dotnet build "$project" -c Release -nologo -v quiet
 work=$(mktemp -d)
 dotnet stubs/SqlServer/bin/Release/net10.0/SqlServer.dll 0 "$work/MCMS.db" >"$work/server.out" 2>"$work/server.err" &
 server=$!
-trap 'kill $server 2>/dev/null; wait $server 2>/dev/null; rm -rf "$work"' EXIT
+# On a failure the stand-in's log (the statements it could not run) is shown.
+trap 'status=$?; kill $server 2>/dev/null; wait $server 2>/dev/null; [ $status -eq 0 ] || tail -40 "$work/server.err" >&2; rm -rf "$work"' EXIT
 for _ in $(seq 1 100); do
     grep -q listening "$work/server.out" && break
     kill -0 $server 2>/dev/null || { cat "$work/server.err" >&2; exit 1; }
