@@ -19,7 +19,7 @@ work=$(mktemp -d)
 dotnet stubs/SqlServer/bin/Release/net10.0/SqlServer.dll 0 "$work/MCMS.db" >"$work/server.out" 2>"$work/server.err" &
 server=$!
 # On a failure the stand-in's log (the statements it could not run) is shown.
-trap 'status=$?; kill $server 2>/dev/null; wait $server 2>/dev/null; [ $status -eq 0 ] || tail -40 "$work/server.err" >&2; rm -rf "$work"' EXIT
+trap 'status=$?; kill $server 2>/dev/null; wait $server 2>/dev/null || true; [ $status -eq 0 ] || tail -40 "$work/server.err" >&2; rm -rf "$work"; exit $status' EXIT
 for _ in $(seq 1 100); do
     grep -q listening "$work/server.out" && break
     kill -0 $server 2>/dev/null || { cat "$work/server.err" >&2; exit 1; }
