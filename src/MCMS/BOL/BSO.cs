@@ -95,12 +95,21 @@ namespace MCMS.BOL
         }
 
         /// <summary>
-        /// Deletes every row that matches; false when none did.
+        /// Deletes every row that matches; true also when none did (there is nothing left to
+        /// delete), false when a row was gone before it could be deleted.
         /// </summary>
         public bool Delete(Expression<Func<TEntity, bool>> where)
         {
             Set.RemoveRange(Set.Where(where).ToList());
-            return Context.SaveChanges() > 0;
+            try
+            {
+                Context.SaveChanges();
+                return true;
+            }
+            catch (DbUpdateConcurrencyException)
+            {
+                return false;
+            }
         }
 
         public void Dispose()

@@ -1,6 +1,7 @@
 -- The database of the business layer: the tables its entities and raw SQL use, and the rows the
 -- code relies on (two site languages, the "SiteLanguage" and "User" lists with their live and
--- History tables, an administrator with a role). The administrator logs on as admin / admin:
+-- History tables, an administrator with a role, the one row of application settings, which the
+-- layer reads and updates but never inserts). The administrator logs on as admin / admin:
 -- passwords are kept as the MD5 hash that list items store (FormsAuthentication, "md5").
 
 CREATE TABLE [List] ([Id] int IDENTITY(1,1) NOT NULL PRIMARY KEY, [Title] nvarchar(256) NULL, [TableName] nvarchar(128) NULL, [Type] int NOT NULL,
@@ -107,3 +108,5 @@ SELECT [ContentId], [SiteLanguageId], [Title], [Slug], [Password], [IsActive], [
 INSERT INTO [Role] ([Id], [Name], [Slug], [IsActive]) VALUES ('e188b1ed-19a6-4747-804d-498eb2fa43b2', N'Yönetici', N'admin', 1);
 INSERT INTO [UserRole] ([Id], [UserId], [RoleId], [CreateDate])
 VALUES ('cfdaba0f-a061-4955-b564-8a0e82b52805', '0006c828-b2b4-44f3-a23a-9595c9fc557d', 'e188b1ed-19a6-4747-804d-498eb2fa43b2', '20260101');
+
+INSERT INTO [Application] ([Name], [Domain]) VALUES (N'MCMS', N'localhost');
