@@ -306,6 +306,7 @@ static class Translator
     static List<Tok> Rewrite(List<Tok> t, ICatalog cat)
     {
         Concat(t, cat);
+        CompareDates(t, cat);
         for (int i = t.Count - 1; i >= 0; i--)
         {
             var k = t[i];
@@ -355,6 +356,21 @@ static class Translator
             }
         }
         return t;
+    }
+
+    /// <summary>column op 'text' with a datetime column: the text is converted to the stored form, as SQL Server converts
+    /// it, so that a filter's '20240101' equals a stored midnight.</summary>
+    static void CompareDates(List<Tok> t, ICatalog cat)
+    {
+        for (int i = t.Count - 1; i >= 2; i--)
+        {
+            if (t[i].Kind != TK.Str || !(t[i - 1].Kind == TK.Op && t[i - 1].Text is "=" or "<" or ">" or "<=" or ">=" or "<>" or "!=")) continue;
+            int s = i - 2;
+            while (s >= 2 && t[s - 1].Kind == TK.Dot && t[s - 2].IsName) s -= 2;
+            if (!t[s].IsName) continue;
+            var type = Resolve(ClassifyHint(t.GetRange(s, i - 1 - s)), null, cat);
+            if (type?.Kind is SqlKind.DateTime or SqlKind.DateTime2 or SqlKind.Date) ConvertValue(t, i, type);
+        }
     }
 
     /// <summary>CAST(expr AS type) / CONVERT(type, expr) in SQLite terms, keeping the stored forms of the types.</summary>
