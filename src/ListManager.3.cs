@@ -210,14 +210,14 @@ namespace BLL
                     {
                         if (listColumn.IsMultiLanguage)
                         {
-                            command.CommandText += " AND Id Not IN  (SELECT Id FROM [SlugTest] WHERE  (contentId=@contentId AND siteLanguageId=@sitelanguageId) ) ";
+                            command.CommandText += " AND Id Not IN  (SELECT Id FROM [" + list.TableName + "] WHERE  (contentId=@contentId AND siteLanguageId=@sitelanguageId) ) ";
                             command.Parameters.AddWithValue("contentId", contentId);
                             command.Parameters.AddWithValue("sitelanguageId", siteLanguageId);
 
                         }
                         else
                         {
-                            command.CommandText += "  AND Id Not IN  (SELECT Id FROM [SlugTest] WHERE  (contentId=@contentId) )  ";
+                            command.CommandText += "  AND Id Not IN  (SELECT Id FROM [" + list.TableName + "] WHERE  (contentId=@contentId) )  ";
                             command.Parameters.AddWithValue("contentId", contentId);
                         }
                     }

@@ -244,10 +244,7 @@ namespace BLL
                 {
                     for (int i = 0; i < reader.FieldCount; i++)
                     {
-                        // Maps the reader's column index to a list column whose Id equals that
-                        // index, so it expects column Ids to run 0, 1, 2 in table order. A missing
-                        // Id throws.
-                        datas.Add(listColumns.First(l => l.Id == i).FieldName, reader[i].ToString());
+                        datas.Add(reader.GetName(i), reader[i].ToString());
 
                     }
                 }

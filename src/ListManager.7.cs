@@ -71,7 +71,7 @@ namespace BLL {
             }
         }
 
-        public static UpdateResult DeleteListItemSiteLanguage(int listId, Guid contentId,int siteLanguageId, Guid userId) {
+        public static UpdateResult DeleteListItemSiteLanguage(int listId, Guid contentId,Guid siteLanguageId, Guid userId) {
             var result = new UpdateResult();
             result.ResultType = ResultType.Giriş;
             var taskStatus = TaskManager.GetListItemTaskStatusByListIdContentIdUserId(listId, contentId, userId);
