@@ -82,7 +82,7 @@ namespace Tests
             return values;
         }
 
-        private static DataTable Sql(string sql, params object[] values)
+        internal static DataTable Sql(string sql, params object[] values)
         {
             using (var connection = new SqlConnection(ConfigurationManager.ConnectionStrings["MCMSContext"].ConnectionString))
             using (var adapter = new SqlDataAdapter(sql, connection))
@@ -246,21 +246,26 @@ namespace Tests
             Assert.False(contentB.IsLive || contentB.IsDeleted);
 
             var two = NewList(twoSteps: true);
-            var c = Insert(two, Values("İki adım", "Özet"));
-            ListManager.PublishListItem(two.Id, c.ContentId, TaskOf(c.ContentId).BundleGuid.Value);
-            var content = ListManager.GetContentById(c.ContentId);
-            content.TaskId = null;
-            content.IsLive = true;
-            ListManager.UpdateContent(content);
+            foreach (var delete in new[] { true, false })
+            {
+                var c = Insert(two, Values("İki adım", "Özet"));
+                ListManager.PublishListItem(two.Id, c.ContentId, TaskOf(c.ContentId).BundleGuid.Value);
+                var content = ListManager.GetContentById(c.ContentId);
+                content.TaskId = null;
+                content.IsLive = true;
+                ListManager.UpdateContent(content);
 
-            var waiting = ListManager.DeleteListItem(two.Id, c.ContentId, Db.Admin);
-            Ok(waiting.ResultType, waiting.Alerts);
-            Assert.Single(Live(two, c.ContentId));
-            TaskManager.TakeOver(two.Id, c.ContentId, Editor.Id, TaskType.ListItem);
-            var approved = ListManager.ApproveListItem(two, c.ContentId, Db.Turkish, Values("İki adım", "Özet"), Editor, null);
-            Ok(approved.ResultType, approved.Alerts);
-            Assert.Empty(Live(two, c.ContentId));
-            Assert.True(ListManager.GetContentById(c.ContentId).IsDeleted);
+                var waiting = delete ? ListManager.DeleteListItem(two.Id, c.ContentId, Db.Admin) : ListManager.UnPublishListItem(two.Id, c.ContentId, Db.Admin);
+                Ok(waiting.ResultType, waiting.Alerts);
+                Assert.Single(Live(two, c.ContentId));
+                TaskManager.TakeOver(two.Id, c.ContentId, Editor.Id, TaskType.ListItem);
+                var approved = ListManager.ApproveListItem(two, c.ContentId, Db.Turkish, Values("İki adım", "Özet"), Editor, null);
+                Ok(approved.ResultType, approved.Alerts);
+                Assert.Empty(Live(two, c.ContentId));
+                content = ListManager.GetContentById(c.ContentId);
+                Assert.False(content.IsLive);
+                Assert.Equal(delete, content.IsDeleted);
+            }
         }
 
         [Fact]
