@@ -358,7 +358,7 @@ namespace BLL.DataSourceManager
 
             String limit = JSonObject.Limit == -1 ? null : String.Format(" TOP {0} ", JSonObject.Limit);
 
-            String count = "COUNT(1)";
+            String count = "COUNT(1) OVER () TotalRow, ";
 
             if (JSonObject.Count)
             {
@@ -1010,7 +1010,7 @@ namespace BLL.DataSourceManager
             var select = new StringBuilder();
 
             //Eğer runningSite de ise contenLiveBundleGuid join ile halledildiği için gerek kalmıyor
-            if (IsRunningSite)
+            if (IsRunningSite || (JSonObject.Paging != null && !IsListTable))
             {
                 select.Append(" ROW_NUMBER() OVER(ORDER BY ");
                 if (string.IsNullOrWhiteSpace(orderBy))
@@ -1047,11 +1047,6 @@ namespace BLL.DataSourceManager
                         select.Append(" DESC ");
                         select.Append(") PartRow, ");
                     }
-                    else if (!string.IsNullOrWhiteSpace(orderBy))
-                    {
-                        select.Append("ORDER BY ");
-                        select.Append(orderBy);
-                    }
                 }
                 else
                 {
@@ -1085,10 +1080,9 @@ namespace BLL.DataSourceManager
                 {
                     orderByLine.Append(" ");
                     orderByLine.Append(desc.Column);
-                    orderByLine.Append(",");
+                    orderByLine.Append(" DESC,");
                 }
                 orderByLine = orderByLine.Remove(orderByLine.Length - 1, 1);
-                orderByLine.Append(" DESC");
             }
 
             var ascOrders = JSonObject.Sorting.Where(i => i.Direction == SortDirection.Asc || i.Direction == SortDirection.None).ToList();
@@ -1121,10 +1115,9 @@ namespace BLL.DataSourceManager
                     orderByLine.Append(" ");
                     orderByLine.Append("[TEMP].");
                     orderByLine.Append(GetColumnName(desc.Column));
-                    orderByLine.Append(",");
+                    orderByLine.Append(" DESC,");
                 }
                 orderByLine = orderByLine.Remove(orderByLine.Length - 1, 1);
-                orderByLine.Append(" DESC");
             }
 
             var ascOrders = JSonObject.Sorting.Where(i => i.Direction == SortDirection.Asc || i.Direction == SortDirection.None).ToList();
