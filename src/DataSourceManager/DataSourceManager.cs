@@ -47,7 +47,7 @@ namespace BLL.DataSourceManager
                 var link = GetDataSourceResult(new JSonObject
                 {
                     Lists = { new List(list.TableName) },
-                    Columns = { new Column(list.TableName+".Slug","Key"), new Column(list.TableName + ".Value", "Value") }
+                    Columns = { new Column(list.TableName+".Slug","[Key]"), new Column(list.TableName + ".Value", "Value") }
                 });
                 // A list whose query fails is skipped rather than aborting the fill. The table is
                 // still returned with whatever slugs the other lists gave.
@@ -515,7 +515,7 @@ namespace BLL.DataSourceManager
             try
             {
                 var dataSource = GetDataSourceViewModelByKey(key);
-                if (dataSource.IsNull())
+                if (dataSource.Key.IsNull())
                 {
                     result.ResultCode = ResultCode.DataSourceNotFound;
                     result.ResultMessage = "Datasource bulunamadı";
@@ -602,6 +602,7 @@ namespace BLL.DataSourceManager
                     {
                         var sqlGenerator = new SqlGenerator();
                         var sqlGernerate = sqlGenerator.GetSql((DataSourceViewModel)dataSourceOrJSonObject, conditionParamsAndValues);
+                        conditionParamsAndValues = sqlGenerator.InParameters;
                         var sqlParam = (SqlParam)sqlGernerate.Entity;
                         result.Sql = sqlParam.SqlString;
                         returnTable = ToDataTable(sqlParam);
@@ -614,6 +615,7 @@ namespace BLL.DataSourceManager
                     {
                         var sqlGenerator = new SqlGenerator();
                         var sqlGernerate = sqlGenerator.GetSql((JSonObject)dataSourceOrJSonObject, conditionParamsAndValues);
+                        conditionParamsAndValues = sqlGenerator.InParameters;
                         var sqlParam = (SqlParam)sqlGernerate.Entity;
                         result.Sql = sqlParam.SqlString;
                         returnTable = ToDataTable(sqlParam);
@@ -641,7 +643,7 @@ namespace BLL.DataSourceManager
                         // Integer division truncates, so 2500 rows at limit 1000 give 2 rather
                         // than 3.
                         generalPage = totalRow / jSonObject.Limit;
-                        pageIndex = jSonObject.Paging.PageIndex;
+                        pageIndex = jSonObject.Paging.PageIndex.ToValue(conditionParamsAndValues);
                     }
                     // These three out parameters are added on every select, paged or not. Without
                     // paging they are "0", "0" and "0".

@@ -142,14 +142,14 @@ namespace BLL.DataSourceManager
 
              
                 int effectedRow = 0;
+                var hasTitle = conditionCollection["Title"] != null;
                 foreach (var model in parsedResult)
                 {
-                    if (siteLanguageId == Guid.Empty)
-                        siteLanguageId = model.SiteLanguageId;
-                    if (conditionCollection["Title"]==null)
+                    var itemLanguageId = siteLanguageId == Guid.Empty ? model.SiteLanguageId : siteLanguageId;
+                    if (!hasTitle)
                         conditionCollection["Title"] = model.Title;
 
-                    var singleResult = ListManager.UpdateAndApproveListItem(tableName, model.ContentId, siteLanguageId, conditionCollection, Guid.Parse(userId), jSonObject.Files);
+                    var singleResult = ListManager.UpdateAndApproveListItem(tableName, model.ContentId, itemLanguageId, conditionCollection, Guid.Parse(userId), jSonObject.Files);
                     if (singleResult.ResultType != ResultType.Success)
                     {
                         result.Alerts.AddRange(singleResult.Alerts);

@@ -13,11 +13,12 @@ namespace MCMS.BOL
     public class DataSourceBSO : BSO<DataSource>
     {
         /// <summary>
-        /// Runs the statement and returns the rows it reads.
+        /// Runs the statement and returns the rows it reads, in a table named "Table" as a DataSet fill
+        /// names it (a table without a name cannot be written as XML).
         /// </summary>
         public DataTable ToDataTable(SqlParam sqlParam)
         {
-            var table = new DataTable();
+            var table = new DataTable("Table");
             Run(sqlParam, command => new SqlDataAdapter(command).Fill(table));
             return table;
         }

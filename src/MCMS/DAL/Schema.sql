@@ -5,7 +5,8 @@
 
 CREATE TABLE [List] ([Id] int IDENTITY(1,1) NOT NULL PRIMARY KEY, [Title] nvarchar(256) NULL, [TableName] nvarchar(128) NULL, [Type] int NOT NULL,
     [IsVersionning] bit NOT NULL, [IsSystem] bit NOT NULL, [IsReadOnly] bit NOT NULL, [IsDisabled] bit NOT NULL, [IsActive] bit NOT NULL, [SortOrder] int NOT NULL,
-    [CreatedBy] uniqueidentifier NOT NULL, [CreateDate] datetime NOT NULL, [UpdatedBy] uniqueidentifier NOT NULL, [UpdateDate] datetime NOT NULL);
+    [CreatedBy] uniqueidentifier NOT NULL, [CreateDate] datetime NOT NULL, [UpdatedBy] uniqueidentifier NOT NULL, [UpdateDate] datetime NOT NULL,
+    [ContainsVariable] bit NOT NULL DEFAULT 0);
 CREATE TABLE [ListColumn] ([Id] int IDENTITY(1,1) NOT NULL PRIMARY KEY, [Title] nvarchar(256) NULL, [FieldName] nvarchar(128) NULL, [ListId] int NOT NULL,
     [Type] int NOT NULL, [DecimalDigitCount] int NOT NULL, [IsMultiLanguage] bit NOT NULL, [IsUnique] bit NOT NULL, [IsUniquification] bit NOT NULL,
     [IsUnlimited] bit NOT NULL, [MinLength] int NULL, [MaxLength] int NULL, [IsReadOnly] bit NOT NULL, [IsHidden] bit NOT NULL, [IsSystem] bit NOT NULL,

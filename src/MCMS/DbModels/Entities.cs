@@ -25,6 +25,10 @@ namespace MCMS.Common.Models.DbModels
         public DateTime CreateDate { get; set; }
         public Guid UpdatedBy { get; set; }
         public DateTime UpdateDate { get; set; }
+        /// <summary>
+        /// The list's values hold {{slug}} placeholders that a data-source read replaces.
+        /// </summary>
+        public bool ContainsVariable { get; set; }
     }
 
     [Table("ListColumn")]
