@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
-using System.Configuration;
 using System.Data;
-using System.Data.SqlClient;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -36,23 +34,14 @@ namespace Tests
             HttpContext.Current.User = new GenericPrincipal(new GenericIdentity("admin"), new string[0]);
         }
 
-        protected static void Exec(string sql)
-        {
-            using (var connection = new SqlConnection(ConfigurationManager.ConnectionStrings["MCMSContext"].ConnectionString))
-            {
-                connection.Open();
-                new SqlCommand(sql, connection).ExecuteNonQuery();
-            }
-        }
-
         /// <summary>
         /// Products a(10,x) b(20,x) c(30,y) d(no price,y) e(50, no category); a has a date and a picture.
         /// </summary>
         protected static string Products()
         {
             var t = Db.Unique("P");
-            Exec("CREATE TABLE [" + t + "] ([Id] int IDENTITY(1,1) NOT NULL PRIMARY KEY, [Name] nvarchar(50) NULL, [Price] int NULL, [Cat] nvarchar(10) NULL, [Made] datetime NULL, [Data] varbinary(max) NULL)");
-            Exec("INSERT INTO [" + t + "] ([Name], [Price], [Cat], [Made], [Data]) VALUES ('a', 10, 'x', '20200102 10:30:00', 0x89504E470D0A1A0A), ('b', 20, 'x', NULL, NULL), ('c', 30, 'y', NULL, NULL), ('d', NULL, 'y', NULL, NULL), ('e', 50, NULL, NULL, NULL)");
+            Db.Sql("CREATE TABLE [" + t + "] ([Id] int IDENTITY(1,1) NOT NULL PRIMARY KEY, [Name] nvarchar(50) NULL, [Price] int NULL, [Cat] nvarchar(10) NULL, [Made] datetime NULL, [Data] varbinary(max) NULL)");
+            Db.Sql("INSERT INTO [" + t + "] ([Name], [Price], [Cat], [Made], [Data]) VALUES ('a', 10, 'x', '20200102 10:30:00', 0x89504E470D0A1A0A), ('b', 20, 'x', NULL, NULL), ('c', 30, 'y', NULL, NULL), ('d', NULL, 'y', NULL, NULL), ('e', 50, NULL, NULL, NULL)");
             return t;
         }
 
@@ -265,8 +254,8 @@ namespace Tests
             }
 
             var copy = Db.Unique("V");
-            Exec("CREATE TABLE [" + copy + "] ([Id] int IDENTITY(1,1) NOT NULL PRIMARY KEY, [ContentId] uniqueidentifier NULL, [BundleGuid] uniqueidentifier NULL, [Title] nvarchar(256) NULL)");
-            Exec("INSERT INTO [" + copy + "] ([ContentId], [BundleGuid], [Title]) SELECT [ContentId], [BundleGuid], [Title] FROM [" + t + "History]");
+            Db.Sql("CREATE TABLE [" + copy + "] ([Id] int IDENTITY(1,1) NOT NULL PRIMARY KEY, [ContentId] uniqueidentifier NULL, [BundleGuid] uniqueidentifier NULL, [Title] nvarchar(256) NULL)");
+            Db.Sql("INSERT INTO [" + copy + "] ([ContentId], [BundleGuid], [Title]) SELECT [ContentId], [BundleGuid], [Title] FROM [" + t + "History]");
             paged = DataSourceManager.GetDataSourceResult(Q(titles.Replace("'Title'}", "'Title','Direction':'Desc'}") + ",'History':true,'Paging':{'PageIndex':'2','PageItems':2}}", copy));
             Assert.Equal(new[] { "Alfa" }, Rows(paged, "Title"));
             Assert.Equal("3", paged.OutParameters["TotalRow"]);
@@ -384,7 +373,7 @@ namespace Tests
         {
             var t = Products();
             var procedure = Db.Unique("sp");
-            Exec("CREATE PROCEDURE [" + procedure + "] @cat nvarchar(10), @min int, @since date, @rate decimal(9,2), @total int OUTPUT AS SELECT [Name] FROM [" + t + "] WHERE [Cat] = @cat AND [Price] >= @min ORDER BY [Name]");
+            Db.Sql("CREATE PROCEDURE [" + procedure + "] @cat nvarchar(10), @min int, @since date, @rate decimal(9,2), @total int OUTPUT AS SELECT [Name] FROM [" + t + "] WHERE [Cat] = @cat AND [Price] >= @min ORDER BY [Name]");
             Assert.Contains(procedure, DataSourceManager.GetProcedures());
 
             var parameters = DataSourceManager.GetProcedureParameters(procedure);

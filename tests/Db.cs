@@ -1,5 +1,6 @@
 using System;
 using System.Configuration;
+using System.Data;
 using System.Data.SqlClient;
 using System.IO;
 using System.Reflection;
@@ -28,13 +29,25 @@ namespace Tests
             using (var stream = typeof(MCMSContext).Assembly.GetManifestResourceStream("BLL.MCMS.DAL.Schema.sql"))
             using (var reader = new StreamReader(stream))
                 schema = reader.ReadToEnd();
-            using (var connection = new SqlConnection(ConfigurationManager.ConnectionStrings["MCMSContext"].ConnectionString))
-            {
-                connection.Open();
-                new SqlCommand(schema, connection).ExecuteNonQuery();
-            }
+            Sql(schema);
             return true;
         });
+
+        /// <summary>
+        /// Runs SQL on the test database with the values as @p0, @p1...; the rows it reads.
+        /// </summary>
+        public static DataTable Sql(string sql, params object[] values)
+        {
+            using (var connection = new SqlConnection(ConfigurationManager.ConnectionStrings["MCMSContext"].ConnectionString))
+            using (var adapter = new SqlDataAdapter(sql, connection))
+            {
+                for (var i = 0; i < values.Length; i++)
+                    adapter.SelectCommand.Parameters.AddWithValue("p" + i, values[i]);
+                var table = new DataTable();
+                adapter.Fill(table);
+                return table;
+            }
+        }
 
         /// <summary>
         /// Makes sure the database exists and sets HttpContext.Current as ASP.NET does for a request.

@@ -43,7 +43,7 @@ namespace Tests
             Assert.True(answer.Length == 3, string.Join("|", answer));
             var list = ListManager.GetListById(int.Parse(answer[0]));
             var columns = ListManager.GetListColumnsByListId(list.Id).ToDictionary(c => c.FieldName, c => c.Id);
-            var rows = History(list, new Guid(answer[1]));
+            var rows = ListItemJobsTests.History(list, new Guid(answer[1]));
             var path = (string)rows[0]["Document"];
             Assert.Matches("^/documents/file/" + list.TableName + "/rapor-[0-9a-f-]{36}\\.txt$", path);
             Assert.Equal("İlk rapor", File.ReadAllText(site + path));
@@ -57,10 +57,6 @@ namespace Tests
             Directory.Delete(site, true);
         }
 
-        private static DataRow[] History(ListViewModel list, Guid contentId)
-        {
-            return ListItemJobsTests.Sql("SELECT * FROM [" + list.TableName + "History] WHERE ContentId=@p0 ORDER BY Id", contentId).Rows.Cast<DataRow>().ToArray();
-        }
     }
 
     /// <summary>

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
-using System.Configuration;
 using System.Data;
-using System.Data.SqlClient;
 using System.Linq;
 using System.Web.Security;
 using BLL;
@@ -82,24 +80,11 @@ namespace Tests
             return values;
         }
 
-        internal static DataTable Sql(string sql, params object[] values)
-        {
-            using (var connection = new SqlConnection(ConfigurationManager.ConnectionStrings["MCMSContext"].ConnectionString))
-            using (var adapter = new SqlDataAdapter(sql, connection))
-            {
-                for (var i = 0; i < values.Length; i++)
-                    adapter.SelectCommand.Parameters.AddWithValue("p" + i, values[i]);
-                var table = new DataTable();
-                adapter.Fill(table);
-                return table;
-            }
-        }
-
-        private static DataRow[] History(ListViewModel list, Guid contentId) =>
-            Sql("SELECT * FROM [" + list.TableName + "History] WHERE ContentId=@p0 ORDER BY Id", contentId).Rows.Cast<DataRow>().ToArray();
+        internal static DataRow[] History(ListViewModel list, Guid contentId) =>
+            Db.Sql("SELECT * FROM [" + list.TableName + "History] WHERE ContentId=@p0 ORDER BY Id", contentId).Rows.Cast<DataRow>().ToArray();
 
         private static DataRow[] Live(ListViewModel list, Guid contentId) =>
-            Sql("SELECT * FROM [" + list.TableName + "] WHERE ContentId=@p0 ORDER BY Id", contentId).Rows.Cast<DataRow>().ToArray();
+            Db.Sql("SELECT * FROM [" + list.TableName + "] WHERE ContentId=@p0 ORDER BY Id", contentId).Rows.Cast<DataRow>().ToArray();
 
         private static TaskViewModel TaskOf(Guid contentId) => TaskManager.GetTaskById(ListManager.GetContentById(contentId).TaskId.Value);
 
@@ -414,7 +399,7 @@ namespace Tests
             Assert.Equal("Özet Minimum Uzunluk : 3", tooShort.Alerts.Single().Message);
             Assert.Equal("Özet Maximum Uzunluk : 20", tooLong.Alerts.Single().Message);
             Assert.All(new[] { empty, tooShort, tooLong }, r => Assert.Equal(ResultType.Failed, r.ResultType));
-            Assert.Equal(0, Sql("SELECT COUNT(*) FROM [" + list.TableName + "History]").Rows[0][0]);
+            Assert.Equal(0, Db.Sql("SELECT COUNT(*) FROM [" + list.TableName + "History]").Rows[0][0]);
             var added = Insert(list, Values("Doğru", "Yeterli"));
             var update = ListManager.UpdateListItem(list.Id, added.ContentId, Db.Turkish, Values("Doğru", new string('x', 21)), Admin, null);
             Assert.Equal("Özet Maximum Uzunluk : 20", update.Alerts.Single().Message);

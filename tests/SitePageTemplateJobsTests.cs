@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Configuration;
-using System.Data.SqlClient;
 using System.Linq;
 using BLL;
 using MCMS.Common.Models.DbModels;
@@ -23,18 +21,6 @@ namespace Tests
             Db.Ready();
             tr = SiteManager.GetSiteLanguagesBySlug("tr").Id;
             en = SiteManager.GetSiteLanguagesBySlug("en").Id;
-        }
-
-        private static object Sql(string text, params object[] values)
-        {
-            using (var connection = new SqlConnection(ConfigurationManager.ConnectionStrings["MCMSContext"].ConnectionString))
-            {
-                connection.Open();
-                var command = new SqlCommand(text, connection);
-                for (var i = 0; i < values.Length; i++)
-                    command.Parameters.AddWithValue("@p" + i, values[i] ?? DBNull.Value);
-                return command.ExecuteScalar();
-            }
         }
 
         private static Page Add(string path, int language, Page parent, int order, bool active = true, bool published = true)
@@ -72,7 +58,7 @@ namespace Tests
         public void Site_languages_are_found_by_id_slug_and_activity()
         {
             var title = Db.Unique("Dil");
-            Sql("INSERT INTO [SiteLanguage] ([ContentId], [Title], [Slug], [IsActive]) VALUES (@p0, @p1, NULL, 0)", Guid.NewGuid(), title);
+            Db.Sql("INSERT INTO [SiteLanguage] ([ContentId], [Title], [Slug], [IsActive]) VALUES (@p0, @p1, NULL, 0)", Guid.NewGuid(), title);
 
             Assert.Equal(Db.English, SiteManager.GetSiteLanguageById(en).ContentId);
             var active = SiteManager.GetActiveSiteLanguages().Select(l => l.Slug).ToList();
@@ -181,9 +167,9 @@ namespace Tests
         [Fact]
         public void The_sitemap_date_is_that_of_the_first_row()
         {
-            Sql("INSERT INTO [SiteMapLastUpdate] ([LastUpdate]) VALUES (@p0)", new DateTime(2026, 3, 4, 5, 6, 7));
-            Sql("INSERT INTO [SiteMapLastUpdate] ([LastUpdate]) VALUES (@p0)", new DateTime(2026, 5, 6, 7, 8, 9));
-            var first = (DateTime)Sql("SELECT TOP 1 [LastUpdate] FROM [SiteMapLastUpdate] ORDER BY [Id]");
+            Db.Sql("INSERT INTO [SiteMapLastUpdate] ([LastUpdate]) VALUES (@p0)", new DateTime(2026, 3, 4, 5, 6, 7));
+            Db.Sql("INSERT INTO [SiteMapLastUpdate] ([LastUpdate]) VALUES (@p0)", new DateTime(2026, 5, 6, 7, 8, 9));
+            var first = (DateTime)Db.Sql("SELECT TOP 1 [LastUpdate] FROM [SiteMapLastUpdate] ORDER BY [Id]").Rows[0][0];
 
             Assert.Equal(first, SiteManager.GetSiteMapLastUpdate().LastUpdate);
         }
