@@ -120,6 +120,8 @@ namespace BLL
                     .FirstOrDefault();
                 ListColumnViewModel listColumnViewModel = new ListColumnViewModel();
                 listColumnViewModel.InjectFrom(listColumn);
+                if (listColumn != null)
+                    listColumnViewModel.IsUnLimited = listColumn.IsUnlimited;
                 return listColumnViewModel;
             }
         }

@@ -152,12 +152,17 @@ namespace Tests
         public void Adds_and_reads_list_columns()
         {
             var list = ListItemFlowTests.NewList();
+            var colour = ListJobRows.Column(list.Id, "Renk", 8);
+            colour.IsUnLimited = true;
 
-            Assert.True(UpdateListColumns(new List<ListColumnViewModel> { ListJobRows.Column(list.Id, "Adet", 21), ListJobRows.Column(list.Id, "Renk", 8) }));
+            Assert.True(UpdateListColumns(new List<ListColumnViewModel> { ListJobRows.Column(list.Id, "Adet", 21), colour }));
 
             var count = GetListColumnsByListId(list.Id).Single(c => c.FieldName == "Adet");
             Assert.Equal(typeof(int), count.ColumnDataType);
             Assert.Equal("Renk", GetListColumnByListIdByTypeId(list.Id, 8).Single().FieldName);
+            Assert.True(GetListColumnsByListId(list.Id).Single(c => c.FieldName == "Renk").IsUnLimited);
+            Assert.True(GetListColumnByListIdByTypeId(list.Id, 8).Single().IsUnLimited);
+            Assert.True(GetListColumnByListNameFieldName(list.TableName, "Renk").IsUnLimited);
             Assert.Equal(count.Id, GetListColumnByListNameFieldName(list.TableName, "Adet").Id);
             Assert.Equal("Adet", GetListColumnById(count.Id).FieldName);
             var added = ListJobRows.Item(list, Db.Turkish, "Title", "Kalem", "Adet", "7", "Renk", "kırmızı");
@@ -168,7 +173,7 @@ namespace Tests
         [Fact]
         public void Columns_of_unknown_type_are_left_out_known_ones_change_and_missing_ones_are_empty()
         {
-            var list = ListJobRows.List(Db.Unique("K"));
+            var list = ListItemFlowTests.NewList();
             UpdateListColumns(new List<ListColumnViewModel> { ListJobRows.Column(list.Id, "Eski", 99) });
 
             var columns = GetListColumnsByListId(list.Id);
@@ -182,6 +187,20 @@ namespace Tests
             Assert.Equal("Ad", GetListColumnById(title.Id).Title);
             Assert.Equal(0, GetListColumnByListNameFieldName(list.TableName, "Yok").Id);
             Assert.Null(GetListColumnById(-1));
+
+            // A column the tables refuse leaves no row; a renamed column is renamed in both tables.
+            Func<object> rows = () => Db.Sql("SELECT COUNT(*) FROM [ListColumn] WHERE [ListId] = @p0", list.Id).Rows[0][0];
+            var before = rows();
+            Assert.ThrowsAny<Exception>(() => UpdateListColumns(new List<ListColumnViewModel> { ListJobRows.Column(list.Id, "Title", 1) }));
+            Assert.Equal(before, rows());
+            UpdateListColumns(new List<ListColumnViewModel> { ListJobRows.Column(list.Id, "Code", 1) });
+            var code = GetListColumnsByListId(list.Id).Single(c => c.FieldName == "Code");
+            code.FieldName = "ProductCode";
+            code.IsGrid = true;
+            UpdateListColumns(new List<ListColumnViewModel> { code });
+            ListJobRows.Item(list, Db.Turkish, "Title", "Kalem", "ProductCode", "K-1");
+            var row = GetListItemsByListIdFieldNames(list.Id, new Dictionary<string, object>(), "", 0, 10, 1, Db.Turkish).Rows[0];
+            Assert.Equal("K-1", row["Field_" + code.Id]);
         }
     }
 

@@ -363,6 +363,16 @@ CREATE TEMP VIEW INFORMATION_SCHEMA_PARAMETERS AS SELECT '{database}' AS SPECIFI
                 Query("DELETE FROM __procedures WHERE name = @n", new() { ["@n"] = st.ProcName });
                 Query("DELETE FROM __procedure_parameters WHERE procedure_name = @n", new() { ["@n"] = st.ProcName });
                 Done(rpc, 0, 0, 0); return;
+            case "RENAME":
+                {
+                    // sp_rename 'Table.Column', 'NewName', 'COLUMN': SQLite renames the column in place.
+                    var args = Query(st.Sql[0], vars).Rows[0];
+                    string name = Convert.ToString(args[0], SqlType.Inv);
+                    int dot = name.LastIndexOf('.');
+                    Query($"ALTER TABLE [{name.Substring(0, dot).Trim('[', ']')}] RENAME COLUMN [{name.Substring(dot + 1).Trim('[', ']')}] TO [{args[1]}]", vars);
+                    Interlocked.Increment(ref catalogVersion);
+                    Done(rpc, 0, 0, 0); return;
+                }
             case "ASSIGN":
                 {
                     var rs = Query(st.Sql[0], vars);

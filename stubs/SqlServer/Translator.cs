@@ -28,7 +28,7 @@ sealed class ProcParam { public string Name, TypeText; public bool Output; publi
 /// <summary>One T-SQL statement, rewritten into zero or more SQLite statements.</summary>
 sealed class Stmt
 {
-    public string Kind = "DDL";           // SELECT INSERT UPDATE DELETE DDL BEGIN COMMIT ROLLBACK IGNORE ASSIGN PROC DROPPROC
+    public string Kind = "DDL";           // SELECT INSERT UPDATE DELETE DDL BEGIN COMMIT ROLLBACK IGNORE ASSIGN PROC DROPPROC RENAME
     public List<string> Sql = new();
     public List<Hint> Columns;            // outermost select list, null if it has a * or cannot be read
     public Dictionary<int, Dictionary<string, SqlType>> Levels = new();   // per parenthesis depth: alias → type (null: unknown)
@@ -235,6 +235,7 @@ static class Translator
                 return st;
             case "CREATE" or "ALTER" when second is "PROC" or "PROCEDURE": ParseProcedure(t, st); return st;
             case "DROP" when second is "PROC" or "PROCEDURE": st.Kind = "DROPPROC"; st.ProcName = t[2].Name; return st;
+            case "EXEC" or "EXECUTE" when second == "SP_RENAME": st.Kind = "RENAME"; st.Sql.Add("SELECT " + Emit(t.Skip(2))); return st;
             case "CREATE" when second == "TABLE": st.Sql.Add(Emit(Rewrite(CreateTable(t), cat))); return st;
             case "ALTER" when second == "TABLE" && t.Count > 4 && t[3].Is("ADD") && !t[4].Is("CONSTRAINT"):
                 foreach (var item in SplitCommas(t, 4, t.Count))

@@ -27,8 +27,11 @@ namespace MCMS.BOL
 
         public List<ListColumnViewModel> GetListColumnByListIdByTypeId(int listId, int typeId)
         {
-            return Context.ListColumns.AsNoTracking().Where(c => c.ListId == listId && c.Type == typeId).OrderBy(c => c.SortOrder)
-                .ToList().ToModel<ListColumn, ListColumnViewModel>();
+            var columns = Context.ListColumns.AsNoTracking().Where(c => c.ListId == listId && c.Type == typeId).OrderBy(c => c.SortOrder).ToList();
+            var models = columns.ToModel<ListColumn, ListColumnViewModel>();
+            for (var i = 0; i < columns.Count; i++)
+                models[i].IsUnLimited = columns[i].IsUnlimited;
+            return models;
         }
 
         /// <summary>
@@ -58,7 +61,9 @@ namespace MCMS.BOL
     {
         /// <summary>
         /// Saves the column rows: a column without Id is added, one with Id is updated. A new column
-        /// whose RowState is not "NewTable" is also added to the list's live and History tables.
+        /// whose RowState is not "NewTable" is first added to the list's live and History tables, so that
+        /// a column the database refuses leaves no row; a column whose FieldName differs from its
+        /// OldFieldName is renamed in both tables.
         /// </summary>
         public bool updateListColumns(List<ListColumnViewModel> listColumns)
         {
@@ -69,8 +74,6 @@ namespace MCMS.BOL
                 column.IsUnlimited = model.IsUnLimited;
                 if (model.Id == 0)
                 {
-                    Insert(column);
-                    model.Id = column.Id;
                     if (model.RowState != "NewTable")
                     {
                         var list = Context.Lists.AsNoTracking().First(l => l.Id == model.ListId);
@@ -78,9 +81,17 @@ namespace MCMS.BOL
                         Context.Database.ExecuteSqlCommand("ALTER TABLE " + ListBSO.SqlName(list.TableName) + " ADD " + definition);
                         Context.Database.ExecuteSqlCommand("ALTER TABLE " + ListBSO.SqlName(list.TableName + "History") + " ADD " + definition);
                     }
+                    Insert(column);
+                    model.Id = column.Id;
                 }
                 else
                 {
+                    if (model.OldFieldName.IsNotNull() && model.OldFieldName != model.FieldName)
+                    {
+                        var list = Context.Lists.AsNoTracking().First(l => l.Id == model.ListId);
+                        Context.Database.ExecuteSqlCommand("EXEC sp_rename @p0, @p1, 'COLUMN'", list.TableName + "." + model.OldFieldName, model.FieldName);
+                        Context.Database.ExecuteSqlCommand("EXEC sp_rename @p0, @p1, 'COLUMN'", list.TableName + "History." + model.OldFieldName, model.FieldName);
+                    }
                     Update(column);
                 }
             }
