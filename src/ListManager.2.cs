@@ -274,7 +274,7 @@ namespace BLL
                             sbFilters.Append((sbFilters.Length == 0 ? "" : " AND ") +
                                              list.TableName + "History." + listColumn.FieldName + ">='" +
                                              ((double) filter.Value).ToString(
-                                                 "N" + listColumn.DecimalDigitCount,
+                                                 "F" + listColumn.DecimalDigitCount,
                                                  CultureInfo.InvariantCulture) + "'");
                         }
                         else if (listColumn.Type == (int) FieldTypes.MultiDateTime)
@@ -319,7 +319,7 @@ namespace BLL
                         {
                             sbFilters.Append((sbFilters.Length == 0 ? "" : " AND ") +
                                           list.TableName + "History." + listColumn.FieldName + "<='" +
-                                          ((double)filter.Value).ToString("N" + listColumn.DecimalDigitCount, CultureInfo.InvariantCulture) + "'");
+                                          ((double)filter.Value).ToString("F" + listColumn.DecimalDigitCount, CultureInfo.InvariantCulture) + "'");
                         }
                         else if (listColumn.Type == (int)FieldTypes.MultiDateTime)
                         {

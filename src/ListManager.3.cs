@@ -136,7 +136,7 @@ namespace BLL
         {
             var insertResult = new InsertResult() { ResultType = ResultType.Error };
             var list = GetListByListName(listName);
-            if (list is null)
+            if (list is null || list.Id == 0)
             {
                 insertResult.Alerts.Add(new Alert("Liste Bulunamadı", NotificationType.Error));
                 return insertResult;

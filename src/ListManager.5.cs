@@ -113,10 +113,10 @@ namespace BLL
 
         public static UpdateResult UpdateAndApproveListItem(string listName, Guid contentId, Guid siteLanguageId, NameValueCollection values, Guid userId, HttpFileCollectionBase files)
         {
-            var result = new UpdateResult { ResultType = ResultType.Valid };
+            var result = new UpdateResult { ResultType = ResultType.Error };
 
             var list = GetListByListName(listName);
-            if (list == null)
+            if (list == null || list.Id == 0)
             {
                 result.Alerts.Add(new Alert("Liste Bulunamadı", NotificationType.Error));
                 return result;
@@ -132,7 +132,7 @@ namespace BLL
             result = UpdateListItem(list.Id, contentId, siteLanguageId, values, user,files);
             if (result.ResultType == ResultType.Ok)
             {
-                result = ApproveListItem(list, contentId, siteLanguageId, values, user, files);
+                result = ApproveListItem(list, contentId, siteLanguageId, values, user, null);
             }
             return result;
 
@@ -140,7 +140,7 @@ namespace BLL
         public static UpdateResult UpdateListItem(int listId, Guid contentId, Guid siteLanguageId, NameValueCollection values,
             UserViewModel user,HttpFileCollectionBase files)
         {
-            var result = new UpdateResult { ResultType = ResultType.Valid };
+            var result = new UpdateResult { ResultType = ResultType.Failed };
 
             var userTaskStatus = TaskManager.GetListItemTaskStatusByListIdContentIdUserId(listId, contentId,
                 user.Id);

@@ -302,9 +302,9 @@ Where Id=@p0
                 SqlDataReader reader = cmd.ExecuteReader();
                 if (reader.Read())
                 {
-                    // Expects a binary column. A DBNull value makes this cast throw, and null is
-                    // returned only when no version row matches.
-                    result = (byte[])reader[0];
+                    // Expects a binary column; a version without a stored file gives null, as no
+                    // matching version row does.
+                    result = reader[0] == DBNull.Value ? null : (byte[])reader[0];
                 }
                 reader.Close();
                 sqlConnection.Close();

@@ -272,7 +272,7 @@ namespace BLL {
             var result = new UpdateResult();
             result.ResultType = ResultType.Giriş;
             var list = GetListByListName(listName);
-            if (list == null) {
+            if (list == null || list.Id == 0) {
                 result.Alerts.Add(new Alert("Liste Bulunamadı", NotificationType.Fail));
                 return result;
             }

@@ -40,7 +40,7 @@ namespace Tests
             var host = (AspNetHost)ApplicationHost.CreateApplicationHost(typeof(AspNetHost), "/", site);
             var answer = host.Get("FileJob.ashx").Split('|');
 
-            Assert.True(answer.Length == 3, string.Join("|", answer));
+            Assert.True(answer.Length == 4, string.Join("|", answer));
             var list = ListManager.GetListById(int.Parse(answer[0]));
             var columns = ListManager.GetListColumnsByListId(list.Id).ToDictionary(c => c.FieldName, c => c.Id);
             var rows = ListItemJobsTests.History(list, new Guid(answer[1]));
@@ -54,9 +54,23 @@ namespace Tests
             Assert.NotEqual(path, second);
             Assert.Equal("Yeni rapor", File.ReadAllText(site + second));
             Assert.Equal("Fotoğraf Alanı boş geçilemez.", answer[2]);
+            var published = Db.Sql("SELECT * FROM [" + list.TableName + "] WHERE ContentId=@p0", new Guid(answer[3])).Rows[0];
+            Assert.Equal(new byte[] { 5, 6 }, published["Photo"]);
+            Assert.Equal("Son rapor", File.ReadAllText(site + published["Document"]));
+            Assert.Single(Directory.GetFiles(site + "/documents/file/" + list.TableName, "son-*"));
             Directory.Delete(site, true);
         }
 
+        [Fact]
+        public void A_version_without_a_stored_file_gives_no_file()
+        {
+            var list = ListItemFlowTests.NewList();
+            ListManager.UpdateListColumns(new List<ListColumnViewModel> { new ListColumnViewModel { ListId = list.Id, FieldName = "Photo", Title = "Fotoğraf", Type = 26, IsStoredInDb = true, SortOrder = 6, CreateDate = DateTime.Now, UpdateDate = DateTime.Now } });
+            var added = ListManager.InsertListItem(list.Id, null, Db.Turkish, new NameValueCollection { { "Title", "Fotoğrafsız" } }, UserManager.GetUserByUserId(Db.Admin), null);
+
+            var photo = ListManager.GetListColumnsByListId(list.Id).Single(c => c.FieldName == "Photo").Id;
+            Assert.All(ListItemJobsTests.History(list, added.ContentId), r => Assert.Null(ListManager.GetListItemFile(list.Id, (int)r["Id"], photo)));
+        }
     }
 
     /// <summary>
@@ -74,8 +88,9 @@ namespace Tests
 
     /// <summary>
     /// FileJob.ashx: adds an item with a photo kept in the database and a document saved on disk, then
-    /// updates it with a new document, then with a new photo and the document removed. Answers
-    /// "listId|contentId|alerts of an insert without the required photo".
+    /// updates it with a new document, then with a new photo and the document removed; updates and
+    /// approves a second item with a new photo and document. Answers "listId|contentId|alerts of an
+    /// insert without the required photo|second contentId".
     /// </summary>
     public class FileJobHandler : IHttpHandler
     {
@@ -100,12 +115,16 @@ namespace Tests
                 new PostedFiles { { "Photo", "foto2.png", new byte[] { 9, 8, 7 } } });
             var missing = ListManager.InsertListItem(list.Id, null, Db.Turkish, new NameValueCollection { { "Title", "Fotoğrafsız" } }, admin,
                 new PostedFiles { { "Document", "ek.txt", new byte[1] } });
-            context.Response.Write(list.Id + "|" + added.ContentId + "|" + string.Join(";", missing.Alerts.Select(a => a.Message)));
+            var second = ListManager.InsertListItem(list.Id, null, Db.Turkish, new NameValueCollection { { "Title", "Onaylanan" } }, admin, new PostedFiles { { "Photo", "foto.png", Photo } });
+            ListManager.UpdateAndApproveListItem(list.TableName, second.ContentId, Db.Turkish, new NameValueCollection { { "Title", "Onaylanan" } }, Db.Admin,
+                new PostedFiles { { "Photo", "foto3.png", new byte[] { 5, 6 } }, { "Document", "son.txt", Encoding.UTF8.GetBytes("Son rapor") } });
+            context.Response.Write(list.Id + "|" + added.ContentId + "|" + string.Join(";", missing.Alerts.Select(a => a.Message)) + "|" + second.ContentId);
         }
     }
 
     /// <summary>
-    /// The files of a posted form, as ASP.NET hands them to the layer.
+    /// The files of a posted form, as ASP.NET hands them to the layer: each file's stream is read once
+    /// and stays at its end; closing it does not dispose it.
     /// </summary>
     public class PostedFiles : HttpFileCollectionBase
     {
@@ -121,17 +140,26 @@ namespace Tests
         {
             private readonly string _fileName;
             private readonly byte[] _data;
+            private readonly Stream _stream;
 
             public PostedFile(string fileName, byte[] data)
             {
                 _fileName = fileName;
                 _data = data;
+                _stream = new UploadStream(data);
             }
 
             public override string FileName => _fileName;
             public override int ContentLength => _data.Length;
-            public override Stream InputStream => new MemoryStream(_data);
+            public override Stream InputStream => _stream;
             public override void SaveAs(string filename) => File.WriteAllBytes(filename, _data);
+        }
+
+        private class UploadStream : MemoryStream
+        {
+            public UploadStream(byte[] data) : base(data) { }
+
+            protected override void Dispose(bool disposing) { }
         }
     }
 }

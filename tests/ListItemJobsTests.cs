@@ -282,7 +282,7 @@ namespace Tests
             ListManager.UpdateListColumns(new List<ListColumnViewModel> { Column(list, "Category", "Kategori", 1) });
             var columns = ListManager.GetListColumnsByListId(list.Id).ToDictionary(c => c.FieldName, c => c.Id);
             ListManager.InsertListRelation(new ListRelationViewModel { ListId = list.Id, ListColumnId = columns["Category"], RelatedListId = lookup.Id });
-            foreach (var item in new[] { "Kamp|5|2026-01-10|1", "Kamp Ateşi|12.5|2026-03-01|0", "Deniz|40|2026-06-15|1", "Taslak|15|2026-03-02|1" })
+            foreach (var item in new[] { "Kamp|5|2026-01-10|1", "Kamp Ateşi|12.5|2026-03-01|0", "Deniz|1000|2026-06-15|1", "Taslak|15|2026-03-02|1" })
             {
                 var parts = item.Split('|');
                 var values = Values(parts[0], parts[0] + " özeti");
@@ -312,11 +312,13 @@ namespace Tests
                 new Dictionary<string, object> { { "FilterMin" + columns["Price"], 10.0 }, { "FilterMax" + columns["Price"], 15.0 } },
                 new Dictionary<string, object> { { "FilterMin" + columns["Day"], new DateTime(2026, 2, 1) }, { "FilterMax" + columns["Day"], new DateTime(2026, 3, 1) } },
                 new Dictionary<string, object> { { "Filter" + columns["Summary"], "kamp" }, { "Filter" + columns["Featured"], "1" } },
+                new Dictionary<string, object> { { "FilterMin" + columns["Price"], 1000.0 } },
             };
             Assert.Equal(new[] { "Taslak", "Kamp Ateşi" }, titles(filtered[0], -1));
             Assert.Equal(new[] { "Kamp Ateşi" }, titles(filtered[1], 1));
             Assert.Equal(new[] { "Kamp" }, titles(filtered[2], -1));
-            Assert.Equal(new int?[] { 2, 1, 1 }, filtered.Select(f => count(f, -1)));
+            Assert.Equal(new[] { "Deniz" }, titles(filtered[3], -1));
+            Assert.Equal(new int?[] { 2, 1, 1, 1 }, filtered.Select(f => count(f, -1)));
             Assert.Equal("Spor", ListManager.GetListItemsByListIdFieldNames(list.Id, filtered[2], "", 0, 10, 1, Db.Turkish).Rows[0]["Field_" + columns["Category"]]);
         }
 
@@ -404,6 +406,37 @@ namespace Tests
             var update = ListManager.UpdateListItem(list.Id, added.ContentId, Db.Turkish, Values("Doğru", new string('x', 21)), Admin, null);
             Assert.Equal("Özet Maximum Uzunluk : 20", update.Alerts.Single().Message);
             Assert.Equal("Yeterli", History(list, added.ContentId).Last()["Summary"]);
+        }
+
+        [Fact]
+        public void A_refused_update_or_approval_fails_and_moves_nothing_on()
+        {
+            var list = NewList(twoSteps: true);
+            var held = Insert(list, Values("Tutulan", "Özet"));
+            var sent = ListManager.AddAndApproveListItem(list.TableName, null, Db.Turkish, Values("Gönderilen", "Özet"), Db.Admin, null);
+            TaskManager.TakeOver(list.Id, sent.ContentId, Editor.Id, TaskType.ListItem);
+
+            var notHeld = ListManager.UpdateAndApproveListItem(list.TableName, held.ContentId, Db.Turkish, Values("Başkasının", "Özet"), Editor.Id, null);
+            var empty = ListManager.ApproveListItem(list, sent.ContentId, Db.Turkish, Values("Boş özetli", ""), Editor, null);
+
+            Assert.DoesNotContain(ResultType.Success, new[] { notHeld.ResultType, empty.ResultType });
+            Assert.StartsWith("Üzerinize almadığınız bir kaydı değiştirip", notHeld.Alerts.Single().Message);
+            Assert.Contains("Özet Alanı boş geçilemez.", empty.Alerts.Select(a => a.Message));
+            Assert.Equal(new[] { 1, 2 }, new[] { held, sent }.Select(i => ListManager.GetListWorkflowById(TaskOf(i.ContentId).WfId).Order));
+            Assert.Equal(Db.Admin, TaskOf(held.ContentId).AssignedTo);
+            Assert.Equal(new[] { "Tutulan", "Gönderilen" }, new[] { held, sent }.Select(i => History(list, i.ContentId).Last()["Title"]));
+            Assert.Empty(Live(list, sent.ContentId));
+        }
+
+        [Fact]
+        public void An_unknown_list_is_not_found_on_add_update_or_delete()
+        {
+            var add = ListManager.AddAndApproveListItem("YokBöyleListe", null, Db.Turkish, Values("Yok", "Özet"), Db.Admin, null);
+            var update = ListManager.UpdateAndApproveListItem("YokBöyleListe", Guid.NewGuid(), Db.Turkish, Values("Yok", "Özet"), Db.Admin, null);
+            var delete = ListManager.DeleteAndApproveListItem("YokBöyleListe", Guid.NewGuid(), Db.Admin);
+
+            Assert.Equal(new[] { "Liste Bulunamadı", "Liste Bulunamadı", "Liste Bulunamadı" }, new[] { add.Alerts, update.Alerts, delete.Alerts }.Select(a => a.Single().Message));
+            Assert.DoesNotContain(ResultType.Success, new[] { add.ResultType, update.ResultType, delete.ResultType });
         }
 
         [Fact]
