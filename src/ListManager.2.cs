@@ -276,7 +276,7 @@ namespace BLL
                             sbFilters.Append((sbFilters.Length == 0 ? "" : " AND ") +
                                              list.TableName + "History." + listColumn.FieldName + ">='" +
                                              ((double) filter.Value).ToString(
-                                                 "N" + listColumn.DecimalDigitCount,
+                                                 "F" + listColumn.DecimalDigitCount,
                                                  CultureInfo.InvariantCulture) + "'");
                         }
                         else if (listColumn.Type == (int) FieldTypes.MultiDateTime)
@@ -321,7 +321,7 @@ namespace BLL
                         {
                             sbFilters.Append((sbFilters.Length == 0 ? "" : " AND ") +
                                           list.TableName + "History." + listColumn.FieldName + "<='" +
-                                          ((double)filter.Value).ToString("N" + listColumn.DecimalDigitCount, CultureInfo.InvariantCulture) + "'");
+                                          ((double)filter.Value).ToString("F" + listColumn.DecimalDigitCount, CultureInfo.InvariantCulture) + "'");
                         }
                         else if (listColumn.Type == (int)FieldTypes.MultiDateTime)
                         {
