@@ -217,10 +217,12 @@ namespace Tests
             Default(source, "page", "1");
             var second = DataSourceManager.GetDataSourceResult(source.Key, P("page", 2));
             Assert.Equal(new[] { "c", "d" }, Rows(second).OrderBy(n => n));
-            Assert.Equal(new[] { "5", "2", "2" }, new[] { "TotalRow", "TotalPage", "CurrentPage" }.Select(k => second.OutParameters[k]));
+            Assert.Equal(new[] { "5", "3", "2" }, new[] { "TotalRow", "TotalPage", "CurrentPage" }.Select(k => second.OutParameters[k]));
             var first = DataSourceManager.GetDataSourceResult(source.Id);
             Assert.Equal(new[] { "a", "b" }, Rows(first).OrderBy(n => n));
             Assert.Equal("1", first.OutParameters["CurrentPage"]);
+            Db.Sql("DELETE FROM [" + t + "] WHERE [Name] = 'e'");
+            Assert.Equal("2", DataSourceManager.GetDataSourceResult(source.Id).OutParameters["TotalPage"]);
         }
 
         [Fact]
@@ -279,7 +281,7 @@ namespace Tests
             Assert.Equal(JTokenType.Null, rows[1]["Data"].Type);
             Assert.Equal("[]", DataSourceManager.OutputAsJson(withFiles, P("cat", "q"), false, null).Entity);
 
-            var prices = Source("{'Lists':[{'Name':'TBL'}],'Columns':[{'Name':'TBL.Name'},{'Name':'TBL.Price'}],'Filters':[{'Column':'TBL.Cat','Value':'$cat'}],'Sorting':[{'Column':'Name'}]}", t);
+            var prices = Source("{'Lists':[{'Name':'TBL'}],'Columns':[{'Name':'TBL.Name'},{'Name':'TBL.Data'},{'Name':'TBL.Price'}],'Filters':[{'Column':'TBL.Cat','Value':'$cat'}],'Sorting':[{'Column':'Name'}]}", t);
             Assert.Equal("Name;Price\r\na;10\r\nb;20\r\n".Replace("\r\n", Environment.NewLine), DataSourceManager.OutputAsCsv(prices.Key, ";", P("cat", "x")));
 
             var table = new DataTable();
@@ -319,6 +321,7 @@ namespace Tests
 
             var delete = DataSourceManager.GetDataSourceResult(Q("{'Action':'Delete','Lists':[{'Name':'TBL','JoinType':'Inner'}],'Filters':[{'Column':'TBL.Title','Criteria':'=','Value':'Elma'}]}", t));
             Assert.Equal(ResultCode.Successful, delete.ResultCode);
+            Assert.Equal("1", delete.OutParameters["AffectedRow"]);
             Assert.Equal("Apple/8/en", items());
             Assert.True(ListManager.GetContentById(Guid.Parse(apple.OutParameters["ContentId"])).IsDeleted);
 
@@ -373,7 +376,7 @@ namespace Tests
         {
             var t = Products();
             var procedure = Db.Unique("sp");
-            Db.Sql("CREATE PROCEDURE [" + procedure + "] @cat nvarchar(10), @min int, @since date, @rate decimal(9,2), @total int OUTPUT AS SELECT [Name] FROM [" + t + "] WHERE [Cat] = @cat AND [Price] >= @min ORDER BY [Name]");
+            Db.Sql("CREATE PROCEDURE [" + procedure + "] @cat nvarchar(10), @min int, @since date, @rate decimal(9,2), @total int OUTPUT AS SELECT [Name] FROM [" + t + "] WHERE [Cat] = @cat AND [Price] >= @min ORDER BY [Name]; SET @total = (SELECT COUNT(*) FROM [" + t + "] WHERE [Cat] = @cat)");
             Assert.Contains(procedure, DataSourceManager.GetProcedures());
 
             var parameters = DataSourceManager.GetProcedureParameters(procedure);
@@ -385,7 +388,9 @@ namespace Tests
                 parameter.DataSourceId = source.Id;
                 DataSourceManager.InsertDataSourceParameter(parameter);
             }
-            Assert.Equal(new[] { "b" }, Rows(DataSourceManager.GetDataSourceResult(source.Key, P("cat", "x", "min", 15))));
+            var run = DataSourceManager.GetDataSourceResult(source.Key, P("cat", "x", "min", 15));
+            Assert.Equal(new[] { "b" }, Rows(run));
+            Assert.Equal("2", run.OutParameters["total"]);
             Assert.Equal(new[] { "c" }, Rows(DataSourceManager.GetDataSourceResult(source.Key, P("cat", "y", "min", 0))));
             Assert.Equal(procedure, DataSourceManager.GenerateSql(source.Id));
         }

@@ -211,8 +211,7 @@ namespace BLL.DataSourceManager
                 var columns = new List<DataColumn>();
                 foreach (DataColumn column in table.Columns.Cast<DataColumn>())
                 {
-                    // Binary columns are left out of the header. Row values are filtered by their
-                    // runtime type, so a binary cell is dropped from its row.
+                    // Binary columns are left out of the header and of every row.
                     if (column.DataType != typeof(byte[]))
                     {
                         columns.Add(column);
@@ -222,7 +221,7 @@ namespace BLL.DataSourceManager
                 builder.AppendLine(string.Join(seperator, columnNames));
                 foreach (DataRow dataRow in table.Rows)
                 {
-                    var fields = dataRow.ItemArray.Where(i => i.GetType() != typeof(byte[])).Select(field => field.ToString());
+                    var fields = columns.Select(column => dataRow[column].ToString());
                     // Values are joined with the separator as they are, with no quoting or
                     // escaping.
                     builder.AppendLine(string.Join(seperator, fields));
@@ -606,6 +605,8 @@ namespace BLL.DataSourceManager
                         var sqlParam = (SqlParam)sqlGernerate.Entity;
                         result.Sql = sqlParam.SqlString;
                         returnTable = ToDataTable(sqlParam);
+                        foreach (var outParameter in sqlParam.NameValues.Where(i => i.ParameterDirection == ParameterDirection.Output))
+                            parameterCollection.Add(outParameter.Name, outParameter.Value);
                         if (sqlParam.IsContainVariableList)
                         {
                             returnTable = AssistedLink(returnTable);
@@ -640,9 +641,7 @@ namespace BLL.DataSourceManager
                         {
                             jSonObject.Limit = 1000;
                         }
-                        // Integer division truncates, so 2500 rows at limit 1000 give 2 rather
-                        // than 3.
-                        generalPage = totalRow / jSonObject.Limit;
+                        generalPage = (int)Math.Ceiling((double)totalRow / jSonObject.Limit);
                         pageIndex = jSonObject.Paging.PageIndex.ToValue(conditionParamsAndValues);
                     }
                     // These three out parameters are added on every select, paged or not. Without
@@ -676,6 +675,7 @@ namespace BLL.DataSourceManager
                         {
                             case ActionType.Delete:
                                 op = listWorkflowIntegration.Delete(sqlGenerator.JSonObject, conditionParamsAndValues);
+                                parameterCollection.Add("AffectedRow", Convert.ToString(op.Entity, CultureInfo.InvariantCulture));
                                 break;
                             case ActionType.Update:
                                 op = listWorkflowIntegration.Update(sqlGenerator.JSonObject,

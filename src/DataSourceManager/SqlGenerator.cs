@@ -142,7 +142,7 @@ namespace BLL.DataSourceManager
             foreach (var o in dataSourceParameters)
             {
                 var data = inParameters[o.Name];
-                var nameValue = new NameValue(o.Name, data) { ParameterDirection = ParameterDirection.Input };
+                var nameValue = new NameValue(o.Name, data) { ParameterDirection = o.IsOut ? ParameterDirection.Output : ParameterDirection.Input };
 
                 SqlParams.NameValues.Add(nameValue);
             }
