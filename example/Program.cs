@@ -7,6 +7,7 @@ using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Web;
 using System.Web.Security;
 using BLL;
@@ -28,7 +29,8 @@ namespace Example
             using (var connection = new SqlConnection(ConfigurationManager.ConnectionStrings["MCMSContext"].ConnectionString))
             {
                 connection.Open();
-                new SqlCommand(new StreamReader(stream).ReadToEnd(), connection).ExecuteNonQuery();
+                foreach (var batch in Regex.Split(new StreamReader(stream).ReadToEnd(), @"^GO\s*$", RegexOptions.Multiline))
+                    new SqlCommand(batch, connection).ExecuteNonQuery();
             }
             var account = UserManager.LogOn("admin", FormsAuthentication.HashPasswordForStoringInConfigFile("admin", "md5"));
             var admin = account.User;

@@ -4,6 +4,7 @@ using System.Data;
 using System.Data.SqlClient;
 using System.IO;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Web;
 using MCMS.Common.Models.DbModels;
 using Xunit;
@@ -29,7 +30,8 @@ namespace Tests
             using (var stream = typeof(MCMSContext).Assembly.GetManifestResourceStream("BLL.MCMS.DAL.Schema.sql"))
             using (var reader = new StreamReader(stream))
                 schema = reader.ReadToEnd();
-            Sql(schema);
+            foreach (var batch in Regex.Split(schema, @"^GO\s*$", RegexOptions.Multiline))
+                Sql(batch);
             return true;
         });
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.Linq;
 using BLL;
 using MCMS.Common.Models.DbModels;
@@ -71,6 +72,22 @@ namespace Tests
             Assert.Equal(title, SiteManager.GetSiteLanguagesBySlug(null).Title);
             Assert.Equal(Guid.Empty, SiteManager.GetSiteLanguagesBySlug("xx").ContentId);
             Assert.Equal(0, SiteManager.GetSiteLanguageById(-1).Id);
+        }
+
+        [Fact]
+        public void A_language_or_user_added_through_its_list_without_IsActive_reads_back_inactive()
+        {
+            foreach (var name in new[] { "SiteLanguage", "User" })
+                ListManager.InsertListWorkflow(new ListWorkflowViewModel { ListId = ListManager.GetListByListName(name).Id, Title = "Onay", RoleId = Db.AdminRole, Order = 1 });
+            var slug = Db.Unique("dil");
+            var values = new NameValueCollection { { "Title", slug }, { "Password", "x" } };
+
+            ListManager.AddAndApproveListItem("SiteLanguage", null, Db.Turkish, values, Db.Admin, null);
+            var user = ListManager.AddAndApproveListItem("User", null, Db.Turkish, values, Db.Admin, null);
+
+            Assert.False(SiteManager.GetSiteLanguagesBySlug(slug).IsActive);
+            Assert.False(SiteManager.GetSiteLanguageById(SiteManager.GetSiteLanguagesBySlug(slug).Id).IsActive);
+            Assert.False(UserManager.GetUserByUserId(user.ContentId).IsActive);
         }
 
         [Fact]
@@ -165,13 +182,16 @@ namespace Tests
         }
 
         [Fact]
-        public void The_sitemap_date_is_that_of_the_first_row()
+        public void The_sitemap_date_is_the_time_of_the_last_page_change()
         {
-            Db.Sql("INSERT INTO [SiteMapLastUpdate] ([LastUpdate]) VALUES (@p0)", new DateTime(2026, 3, 4, 5, 6, 7));
-            Db.Sql("INSERT INTO [SiteMapLastUpdate] ([LastUpdate]) VALUES (@p0)", new DateTime(2026, 5, 6, 7, 8, 9));
-            var first = (DateTime)Db.Sql("SELECT TOP 1 [LastUpdate] FROM [SiteMapLastUpdate] ORDER BY [Id]").Rows[0][0];
-
-            Assert.Equal(first, SiteManager.GetSiteMapLastUpdate().LastUpdate);
+            Page page = null;
+            foreach (Action change in new Action[] { () => page = Add("/" + Db.Unique("s"), tr, null, 1), () => PageManager.Update(page), () => PageManager.Delete(page) })
+            {
+                Db.Sql("UPDATE [SiteMapLastUpdate] SET [LastUpdate] = @p0", new DateTime(2026, 3, 4));
+                var before = DateTime.Now.AddSeconds(-1);
+                change();
+                Assert.InRange(SiteManager.GetSiteMapLastUpdate().LastUpdate, before, DateTime.Now.AddSeconds(1));
+            }
         }
 
         [Fact]

@@ -236,6 +236,7 @@ static class Translator
             case "CREATE" or "ALTER" when second is "PROC" or "PROCEDURE": ParseProcedure(t, st); return st;
             case "DROP" when second is "PROC" or "PROCEDURE": st.Kind = "DROPPROC"; st.ProcName = t[2].Name; return st;
             case "EXEC" or "EXECUTE" when second == "SP_RENAME": st.Kind = "RENAME"; st.Sql.Add("SELECT " + Emit(t.Skip(2))); return st;
+            case "CREATE" when second == "TRIGGER": Trigger(t, st, cat); return st;
             case "CREATE" when second == "TABLE": st.Sql.Add(Emit(Rewrite(CreateTable(t), cat))); return st;
             case "ALTER" when second == "TABLE" && t.Count > 4 && t[3].Is("ADD") && !t[4].Is("CONSTRAINT"):
                 foreach (var item in SplitCommas(t, 4, t.Count))
@@ -640,6 +641,16 @@ static class Translator
         if (type != null && type.Kind is SqlKind.NVarChar or SqlKind.Guid) r.AddRange(new[] { new Tok(TK.Word, "COLLATE"), new Tok(TK.Word, "NOCASE") });
         r.AddRange(rest);
         return r;
+    }
+
+    /// <summary>CREATE TRIGGER name ON table AFTER|FOR INSERT, UPDATE, DELETE AS body: a SQLite trigger for each event,
+    /// running the rewritten body once a row.</summary>
+    static void Trigger(List<Tok> t, Stmt st, ICatalog cat)
+    {
+        int on = t.FindIndex(x => x.Is("ON")), body = t.FindIndex(x => x.Is("AS"));
+        var statements = Split(t.Skip(body + 1).ToList()).SelectMany(x => Translate(x, cat).Sql);
+        foreach (var e in t.GetRange(on + 3, body - on - 3).Where(x => x.Kind == TK.Word))
+            st.Sql.Add($"CREATE TRIGGER [{t[2].Name}_{e.Text}] AFTER {e.Text} ON {t[on + 1].Text} BEGIN {string.Join("; ", statements)}; END");
     }
 
     /// <summary>CREATE PROCEDURE name @p type [= default] [OUTPUT], ... AS body: the stand-in keeps the body and runs it when called.</summary>

@@ -3,6 +3,7 @@
 -- History tables, an administrator with a role, the one row of application settings, which the
 -- layer reads and updates but never inserts). The administrator logs on as admin / admin:
 -- passwords are kept as the MD5 hash that list items store (FormsAuthentication, "md5").
+-- A line GO ends a batch, as sqlcmd reads it: the trigger on the pages needs a batch of its own.
 
 CREATE TABLE [List] ([Id] int IDENTITY(1,1) NOT NULL PRIMARY KEY, [Title] nvarchar(256) NULL, [TableName] nvarchar(128) NULL, [Type] int NOT NULL,
     [IsVersionning] bit NOT NULL, [IsSystem] bit NOT NULL, [IsReadOnly] bit NOT NULL, [IsDisabled] bit NOT NULL, [IsActive] bit NOT NULL, [SortOrder] int NOT NULL,
@@ -45,16 +46,16 @@ CREATE TABLE [TemplateDatas] ([Id] int IDENTITY(1,1) NOT NULL PRIMARY KEY, [Temp
 
 -- The "SiteLanguage" and "User" lists: live and History tables with the system columns of every list.
 CREATE TABLE [SiteLanguage] ([Id] int IDENTITY(1,1) NOT NULL PRIMARY KEY, [ContentId] uniqueidentifier NULL, [SiteLanguageId] uniqueidentifier NULL,
-    [Title] nvarchar(256) NULL, [Slug] nvarchar(256) NULL, [IsActive] bit NULL, [CreatedBy] uniqueidentifier NULL, [CreateDate] datetime NULL,
+    [Title] nvarchar(256) NULL, [Slug] nvarchar(256) NULL, [IsActive] bit NOT NULL DEFAULT 0, [CreatedBy] uniqueidentifier NULL, [CreateDate] datetime NULL,
     [UpdatedBy] uniqueidentifier NULL, [UpdateDate] datetime NULL);
 CREATE TABLE [SiteLanguageHistory] ([Id] int IDENTITY(1,1) NOT NULL PRIMARY KEY, [BundleGuid] uniqueidentifier NULL, [ContentId] uniqueidentifier NULL,
-    [SiteLanguageId] uniqueidentifier NULL, [Title] nvarchar(256) NULL, [Slug] nvarchar(256) NULL, [IsActive] bit NULL, [CreatedBy] uniqueidentifier NULL,
+    [SiteLanguageId] uniqueidentifier NULL, [Title] nvarchar(256) NULL, [Slug] nvarchar(256) NULL, [IsActive] bit NOT NULL DEFAULT 0, [CreatedBy] uniqueidentifier NULL,
     [CreateDate] datetime NULL, [UpdatedBy] uniqueidentifier NULL, [UpdateDate] datetime NULL);
 CREATE TABLE [User] ([Id] int IDENTITY(1,1) NOT NULL PRIMARY KEY, [ContentId] uniqueidentifier NULL, [SiteLanguageId] uniqueidentifier NULL,
-    [Title] nvarchar(256) NULL, [Slug] nvarchar(256) NULL, [Password] nvarchar(256) NULL, [IsActive] bit NULL, [CreatedBy] uniqueidentifier NULL,
+    [Title] nvarchar(256) NULL, [Slug] nvarchar(256) NULL, [Password] nvarchar(256) NULL, [IsActive] bit NOT NULL DEFAULT 0, [CreatedBy] uniqueidentifier NULL,
     [CreateDate] datetime NULL, [UpdatedBy] uniqueidentifier NULL, [UpdateDate] datetime NULL);
 CREATE TABLE [UserHistory] ([Id] int IDENTITY(1,1) NOT NULL PRIMARY KEY, [BundleGuid] uniqueidentifier NULL, [ContentId] uniqueidentifier NULL,
-    [SiteLanguageId] uniqueidentifier NULL, [Title] nvarchar(256) NULL, [Slug] nvarchar(256) NULL, [Password] nvarchar(256) NULL, [IsActive] bit NULL,
+    [SiteLanguageId] uniqueidentifier NULL, [Title] nvarchar(256) NULL, [Slug] nvarchar(256) NULL, [Password] nvarchar(256) NULL, [IsActive] bit NOT NULL DEFAULT 0,
     [CreatedBy] uniqueidentifier NULL, [CreateDate] datetime NULL, [UpdatedBy] uniqueidentifier NULL, [UpdateDate] datetime NULL);
 
 INSERT INTO [List] ([Title], [TableName], [Type], [IsVersionning], [IsSystem], [IsReadOnly], [IsDisabled], [IsActive], [SortOrder], [CreatedBy], [CreateDate], [UpdatedBy], [UpdateDate])
@@ -111,3 +112,9 @@ INSERT INTO [UserRole] ([Id], [UserId], [RoleId], [CreateDate])
 VALUES ('cfdaba0f-a061-4955-b564-8a0e82b52805', '0006c828-b2b4-44f3-a23a-9595c9fc557d', 'e188b1ed-19a6-4747-804d-498eb2fa43b2', '20260101');
 
 INSERT INTO [Application] ([Name], [Domain]) VALUES (N'MCMS', N'localhost');
+
+-- The sitemap's last update: one row, kept at the time of the last change to the pages.
+INSERT INTO [SiteMapLastUpdate] ([LastUpdate]) VALUES (GETDATE());
+GO
+CREATE TRIGGER [PageSiteMapLastUpdate] ON [Page] AFTER INSERT, UPDATE, DELETE AS
+UPDATE [SiteMapLastUpdate] SET [LastUpdate] = GETDATE();
