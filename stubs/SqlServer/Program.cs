@@ -152,10 +152,7 @@ sealed class Session : ICatalog
         Exec(c.Handle, "PRAGMA foreign_keys=ON; PRAGMA synchronous=OFF");
         static bool Null(object o) => o is null or DBNull;
         string Now() => DateTime.Now.ToString(SqlType.StoredDateFormat, SqlType.Inv);
-        c.CreateFunction("newid", () => Guid.NewGuid().ToString());
         c.CreateFunction("getdate", Now);
-        c.CreateFunction("sysdatetime", Now);
-        c.CreateFunction("getutcdate", () => DateTime.UtcNow.ToString(SqlType.StoredDateFormat, SqlType.Inv));
         c.CreateFunction("len", (object v) => Null(v) ? null : (object)(long)Convert.ToString(v, SqlType.Inv).TrimEnd(' ').Length, true);
         c.CreateFunction("charindex", (object find, object s) => Null(find) || Null(s) ? null : (object)(long)(Convert.ToString(s, SqlType.Inv).IndexOf(Convert.ToString(find, SqlType.Inv), StringComparison.OrdinalIgnoreCase) + 1), true);
         c.CreateFunction("charindex", (object find, object s, object start) => Null(find) || Null(s) ? null
@@ -169,9 +166,6 @@ sealed class Session : ICatalog
         c.CreateFunction("tds_bit", (object v) => Null(v) ? null : (object)((bool)SqlType.Bit.FromStorage(v is string s ? s.Trim() : v) ? 1L : 0L), true);
         c.CreateFunction("tds_coltype", (string decl, string what) => ColumnType(decl, what), true);
         Exec(c.Handle, $@"
-CREATE TEMP VIEW INFORMATION_SCHEMA_TABLES AS SELECT '{database}' AS TABLE_CATALOG, 'dbo' AS TABLE_SCHEMA, name AS TABLE_NAME,
-  CASE type WHEN 'view' THEN 'VIEW' ELSE 'BASE TABLE' END AS TABLE_TYPE
-  FROM main.sqlite_master WHERE type IN ('table', 'view') AND name NOT LIKE 'sqlite%' AND name NOT LIKE '\_\_%' ESCAPE '\';
 CREATE TEMP VIEW INFORMATION_SCHEMA_COLUMNS AS SELECT '{database}' AS TABLE_CATALOG, 'dbo' AS TABLE_SCHEMA, m.name AS TABLE_NAME,
   p.name AS COLUMN_NAME, p.cid + 1 AS ORDINAL_POSITION, p.dflt_value AS COLUMN_DEFAULT,
   CASE WHEN p.""notnull"" OR p.pk THEN 'NO' ELSE 'YES' END AS IS_NULLABLE, tds_coltype(p.type, 'type') AS DATA_TYPE,

@@ -45,11 +45,11 @@ static class Translator
 {
     public static readonly HashSet<string> Keywords = new(StringComparer.OrdinalIgnoreCase) {
         "SELECT","FROM","WHERE","AND","OR","NOT","NULL","IS","IN","ON","AS","JOIN","INNER","LEFT","RIGHT","OUTER","FULL","CROSS",
-        "GROUP","BY","ORDER","HAVING","UNION","ALL","EXCEPT","INTERSECT","CASE","WHEN","THEN","ELSE","END","DISTINCT","TOP",
+        "GROUP","BY","ORDER","HAVING","UNION","ALL","CASE","WHEN","THEN","ELSE","END","DISTINCT","TOP",
         "INSERT","INTO","VALUES","UPDATE","SET","DELETE","WITH","LIKE","BETWEEN","EXISTS","ASC","DESC","OVER","PARTITION",
         "OFFSET","FETCH","NEXT","ROWS","ROW","ONLY","ESCAPE","CREATE","TABLE","ALTER","DROP","ADD","PRIMARY","KEY","CONSTRAINT",
         "DEFAULT","IDENTITY","REFERENCES","FOREIGN","UNIQUE","CHECK","INDEX","BEGIN","COMMIT","ROLLBACK","TRANSACTION","TRAN",
-        "PROCEDURE","PROC","DECLARE","OUTPUT","OUT","EXEC","EXECUTE","RETURN","IF","COLLATE","OPTION","FOR" };
+        "PROCEDURE","PROC","DECLARE","OUTPUT","OUT","EXEC","EXECUTE","RETURN","IF","OPTION","FOR" };
 
     // ---------------- tokenizer ----------------
 
@@ -164,7 +164,7 @@ static class Translator
             {
                 head = t.Text.ToUpperInvariant(); sawValues = sawSelect = sawSet = false;
                 var next = i + 1 < toks.Count ? toks[i + 1] : null;
-                rest = (head == "CREATE" || head == "ALTER") && next != null && (next.Is("PROC") || next.Is("PROCEDURE") || next.Is("VIEW") || next.Is("FUNCTION") || next.Is("TRIGGER"));
+                rest = (head == "CREATE" || head == "ALTER") && next != null && (next.Is("PROC") || next.Is("PROCEDURE") || next.Is("TRIGGER"));
             }
             if (t.Kind == TK.LParen) depth++; else if (t.Kind == TK.RParen) depth--;
             if (depth == 0) { sawValues |= t.Is("VALUES"); sawSelect |= t.Is("SELECT") && cur.Count > 0 || head == "SELECT"; sawSet |= t.Is("SET") && cur.Count > 0; }
@@ -179,7 +179,7 @@ static class Translator
         switch (t.Text.ToUpperInvariant())
         {
             case "SELECT":
-                if (prev.Is("UNION") || prev.Is("ALL") || prev.Is("EXCEPT") || prev.Is("INTERSECT")) return false;
+                if (prev.Is("UNION") || prev.Is("ALL")) return false;
                 if (head == "INSERT" && !sawValues && !sawSelect) return false;
                 if (head == "WITH" && !sawSelect) return false;
                 return true;
@@ -279,7 +279,7 @@ static class Translator
         return st;
     }
 
-    /// <summary>Rewrites that apply to every statement: schema prefixes, table hints, storage options.</summary>
+    /// <summary>Rewrites that apply to every statement: schema prefixes and table hints.</summary>
     static void Cleanup(List<Tok> t)
     {
         for (int i = 0; i < t.Count; i++)
@@ -295,12 +295,6 @@ static class Translator
             { t[i] = new Tok(TK.Word, "INFORMATION_SCHEMA_" + t[i + 2].Name.ToUpperInvariant(), k.Space); t.RemoveRange(i + 1, 2); }
             else if (k.Is("WITH") && i + 1 < t.Count && t[i + 1].Kind == TK.LParen)
             { t.RemoveRange(i, Match(t, i + 1) - i + 1); i--; }
-            else if (k.Is("CLUSTERED") || k.Is("NONCLUSTERED") || k.Is("ROWGUIDCOL") || k.Is("SPARSE"))
-            { t.RemoveAt(i); i--; }
-            else if ((k.Is("ON") && i + 1 < t.Count && t[i + 1].Kind == TK.Quoted && t[i + 1].Name.Equals("PRIMARY", StringComparison.OrdinalIgnoreCase)) || k.Is("TEXTIMAGE_ON"))
-            { t.RemoveRange(i, Math.Min(2, t.Count - i)); i--; }
-            else if (k.Is("NOT") && i + 2 < t.Count && t[i + 1].Is("FOR") && t[i + 2].Is("REPLICATION"))
-            { t.RemoveRange(i, 3); i--; }
         }
     }
 
@@ -313,10 +307,8 @@ static class Translator
         {
             var k = t[i];
             bool call = i + 1 < t.Count && t[i + 1].Kind == TK.LParen;
-            if (k.Is("ISNULL") && call) t[i] = new Tok(TK.Word, "IFNULL", k.Space);
-            else if (k.Is("SCOPE_IDENTITY") && call) t[i] = new Tok(TK.Word, "last_insert_rowid", k.Space);
+            if (k.Is("SCOPE_IDENTITY") && call) t[i] = new Tok(TK.Word, "last_insert_rowid", k.Space);
             else if (k.Kind == TK.Var && k.Text.Equals("@@ROWCOUNT", StringComparison.OrdinalIgnoreCase)) t[i] = new Tok(TK.Word, "changes()", k.Space);
-            else if (k.Kind == TK.Var && k.Text.Equals("@@IDENTITY", StringComparison.OrdinalIgnoreCase)) t[i] = new Tok(TK.Word, "last_insert_rowid()", k.Space);
             else if ((k.Is("CAST") || k.Is("CONVERT")) && call)
             {
                 int close = Match(t, i + 1);
@@ -415,7 +407,7 @@ static class Translator
         {
             if (t[end].Kind == TK.LParen) d++;
             else if (t[end].Kind == TK.RParen && --d < 0) break;
-            else if (d == 0 && (t[end].Kind == TK.Semi || t[end].Is("UNION") || t[end].Is("EXCEPT") || t[end].Is("INTERSECT"))) break;
+            else if (d == 0 && (t[end].Kind == TK.Semi || t[end].Is("UNION"))) break;
         }
         t.InsertRange(end, new[] { new Tok(TK.Word, "LIMIT") }.Concat(value));
     }
@@ -636,8 +628,6 @@ static class Translator
         if (type != null && type.Kind is SqlKind.Guid or SqlKind.DateTime or SqlKind.DateTime2 or SqlKind.Date or SqlKind.Time)
             r.Add(new Tok(TK.Word, "text"));  // TEXT affinity: '20240101' must stay text to compare with stored datetimes
         r.AddRange(args);
-        int collate = rest.FindIndex(x => x.Is("COLLATE"));
-        if (collate >= 0) rest.RemoveRange(collate, 2);
         if (type != null && type.Kind is SqlKind.NVarChar or SqlKind.Guid) r.AddRange(new[] { new Tok(TK.Word, "COLLATE"), new Tok(TK.Word, "NOCASE") });
         r.AddRange(rest);
         return r;
@@ -672,7 +662,7 @@ static class Translator
                 p.Default = v.Kind == TK.Str ? v.Text : v.Kind == TK.Num ? (v.Text.Contains('.') ? double.Parse(v.Text, SqlType.Inv) * (neg ? -1 : 1) : long.Parse(v.Text) * (neg ? -1 : 1)) : null;
                 i += neg ? 3 : 2;
             }
-            while (i < t.Count && (t[i].Is("OUTPUT") || t[i].Is("OUT") || t[i].Is("READONLY") || t[i].Is("VARYING"))) { p.Output |= !t[i].Is("READONLY"); i++; }
+            while (i < t.Count && (t[i].Is("OUTPUT") || t[i].Is("OUT"))) { p.Output = true; i++; }
             st.ProcParams.Add(p);
             if (i < t.Count && t[i].Kind == TK.Comma) i++;
         }
@@ -725,7 +715,7 @@ static class Translator
             if (t[i].Kind == TK.LParen) d++;
             else if (t[i].Kind == TK.RParen && --d < 0) break;
             else if (d == 0 && (t[i].Kind == TK.Semi || t[i].Is("FROM") || t[i].Is("WHERE") || t[i].Is("GROUP") || t[i].Is("ORDER") || t[i].Is("UNION")
-                     || t[i].Is("EXCEPT") || t[i].Is("INTERSECT") || t[i].Is("INTO") || t[i].Is("HAVING") || t[i].Is("OPTION"))) break;
+                     || t[i].Is("INTO") || t[i].Is("HAVING") || t[i].Is("OPTION"))) break;
         }
         return i;
     }
@@ -741,8 +731,7 @@ static class Translator
         if (f.Kind == TK.Str && e.Count == 1) return (SqlType.NVarCharMax, null);
         if (f.Kind == TK.Num && e.Count == 1 && !f.Text.Contains('.') && !f.Text.Contains('e') && long.TryParse(f.Text, out var n))
             return (n > int.MaxValue ? SqlType.BigInt : SqlType.Int, null);
-        if (f.Kind == TK.Var) return f.Text.Equals("@@ROWCOUNT", StringComparison.OrdinalIgnoreCase) ? (SqlType.Int, null)
-                                  : f.Text.Equals("@@IDENTITY", StringComparison.OrdinalIgnoreCase) ? (SqlType.Identity, null) : (null, null);
+        if (f.Kind == TK.Var) return f.Text.Equals("@@ROWCOUNT", StringComparison.OrdinalIgnoreCase) ? (SqlType.Int, null) : (null, null);
         if (f.Kind == TK.LParen && Match(e, 0) == e.Count - 1)
             return e[1].Is("SELECT") ? (null, null) : Classify(e.GetRange(1, e.Count - 2));
         if (f.Is("CASE"))
@@ -767,8 +756,7 @@ static class Translator
             case "COUNT_BIG": case "ROW_NUMBER": case "RANK": case "DENSE_RANK": case "NTILE": return (SqlType.BigInt, null);
             case "SCOPE_IDENTITY": case "IDENT_CURRENT": return (SqlType.Identity, null);
             case "LEN": case "DATALENGTH": case "CHARINDEX": return (SqlType.Int, null);
-            case "GETDATE": case "GETUTCDATE": case "SYSDATETIME": return (SqlType.DateTime, null);
-            case "NEWID": return (SqlType.Guid, null);
+            case "GETDATE": return (SqlType.DateTime, null);
             case "UPPER": case "LOWER": case "LTRIM": case "RTRIM": case "SUBSTRING": case "REPLACE": case "LEFT": case "RIGHT": case "CONCAT": case "REPLICATE":
                 return (SqlType.NVarCharMax, null);
             case "CONVERT" when whole: return (SqlType.FromDeclared(Emit(args[0])), null);
@@ -777,7 +765,7 @@ static class Translator
                     int asAt = args[0].FindLastIndex(x => x.Is("AS"));
                     return asAt < 0 ? (null, null) : (SqlType.FromDeclared(Emit(args[0].Skip(asAt + 1))), null);
                 }
-            case "ISNULL": case "COALESCE": case "IFNULL": case "MAX": case "MIN": case "SUM": case "AVG":
+            case "COALESCE": case "IFNULL": case "MAX": case "MIN": case "SUM": case "AVG":
                 if (!whole) return (null, null);
                 var first = Classify(args[0]);
                 return first.Item1 == null && first.Item2 == null && args.Count > 1 ? Classify(args[1]) : first;

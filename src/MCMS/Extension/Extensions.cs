@@ -134,10 +134,5 @@ namespace MCMS.Common.Extension
         public int PageIndex { get; private set; }
         public int PageSize { get; private set; }
         public int TotalCount { get; private set; }
-
-        public int TotalPages
-        {
-            get { return PageSize == 0 ? 0 : (TotalCount + PageSize - 1) / PageSize; }
-        }
     }
 }
