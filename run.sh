@@ -6,13 +6,17 @@ set -euo pipefail
 cd "$(dirname "$0")"
 what=${1:-test}
 case "$what" in
-    test) project=tests/Tests.csproj; output=tests/bin/Release/net48; config=Tests.dll.config ;;
+    test) project=tests/Tests.csproj; output=tests/bin/Release/net48; config=xunit.console.exe.config ;;
     example) project=example/Example.csproj; output=example/bin/Release/net48; config=Example.exe.config ;;
     *) echo "usage: bash run.sh test|example" >&2; exit 2 ;;
 esac
 
 dotnet build stubs/SqlServer/SqlServer.csproj -c Release -nologo -v quiet
 dotnet build "$project" -c Release -nologo -v quiet
+# The tests run in the xunit runner's own domain (-appdomains denied), since Mono can hang unloading a
+# test domain (its aborted timer thread dies in a sort); so the runner sits beside them and reads their configuration.
+runner=$(dotnet nuget locals global-packages --list | sed 's/^[^:]*: *//')/xunit.runner.console/2.9.3/tools/net472
+[ "$what" = example ] || cp "$runner"/xunit.console.exe "$runner"/*.dll "$output/"
 
 # The stand-in picks a free port (0) and says which on its first line.
 work=$(mktemp -d)
@@ -33,9 +37,8 @@ if [ "$what" = example ]; then
     exit
 fi
 
-packages=$(dotnet nuget locals global-packages --list | sed 's/^[^:]*: *//')
 status=0
-mono "$packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" "$output/Tests.dll" | tee "$work/tests.log" || status=$?
+TMPDIR="$work" mono "$output/xunit.console.exe" "$output/Tests.dll" -appdomains denied | tee "$work/tests.log" || status=$?
 summary=$(grep -E 'Total: [0-9]+' "$work/tests.log" | tail -1)
 [ -n "$summary" ] || exit 1
 count() { sed -E "s/.*$1: ([0-9]+).*/\\1/" <<<"$summary"; }

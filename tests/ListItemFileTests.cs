@@ -58,7 +58,7 @@ namespace Tests
             Assert.Equal(new byte[] { 5, 6 }, published["Photo"]);
             Assert.Equal("Son rapor", File.ReadAllText(site + published["Document"]));
             Assert.Single(Directory.GetFiles(site + "/documents/file/" + list.TableName, "son-*"));
-            Directory.Delete(site, true);
+            // The site stays (run.sh removes its temporary folder): deleting it now would make ASP.NET unload the application.
         }
 
         [Fact]
