@@ -13,10 +13,6 @@ esac
 
 dotnet build stubs/SqlServer/SqlServer.csproj -c Release -nologo -v quiet
 dotnet build "$project" -c Release -nologo -v quiet
-# The tests run in the xunit runner's own domain (-appdomains denied), since Mono can hang unloading a
-# test domain (its aborted timer thread dies in a sort); so the runner sits beside them and reads their configuration.
-runner=$(dotnet nuget locals global-packages --list | sed 's/^[^:]*: *//')/xunit.runner.console/2.9.3/tools/net472
-[ "$what" = example ] || cp "$runner"/xunit.console.exe "$runner"/*.dll "$output/"
 
 # The stand-in picks a free port (0) and says which on its first line.
 work=$(mktemp -d)
@@ -37,6 +33,10 @@ if [ "$what" = example ]; then
     exit
 fi
 
+# The tests run in the xunit runner's own domain (-appdomains denied), since Mono can hang unloading a
+# test domain (its aborted timer thread dies in a sort); so the runner sits beside them and reads their configuration.
+runner=$(dotnet nuget locals global-packages --list | sed 's/^[^:]*: *//')/xunit.runner.console/2.9.3/tools/net472
+cp "$runner"/xunit.console.exe "$runner"/*.dll "$output/"
 status=0
 TMPDIR="$work" mono "$output/xunit.console.exe" "$output/Tests.dll" -appdomains denied | tee "$work/tests.log" || status=$?
 summary=$(grep -E 'Total: [0-9]+' "$work/tests.log" | tail -1)
