@@ -192,6 +192,11 @@ namespace Tests
             Assert.Equal(new[] { "e" }, run("{'Column':'TBL.Cat','Value':'$missing'}", P("other", 1)));
             Assert.Equal(new[] { "a", "b", "c", "e" }, run("{'Column':'TBL.Price','Criteria':'<>','Value':'null'}", null));
             Assert.Equal(new[] { "c" }, run("{'Column':'TBL.Cat','Value':'y'},{'Column':'TBL.Price','Criteria':'>','Value':'$min'}", P("min", 5)));
+
+            Db.Sql("ALTER TABLE [" + t + "] ADD [Unit Price] int NULL");
+            Db.Sql("UPDATE [" + t + "] SET [Unit Price] = [Price]");
+            Assert.Equal(new[] { "a", "c" }, run("{'Column':'$col','Criteria':'$op','Value':'$prices'}", P("col", t + ".Unit Price", "op", "IN", "prices", "10,30")));
+            Assert.Equal(new[] { "c", "e" }, run("{'Column':'$col','Criteria':'$op','Value':'$min'}", P("col", "Unit Price", "op", ">", "min", 25)));
         }
 
         [Fact]

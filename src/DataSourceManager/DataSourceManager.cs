@@ -602,6 +602,8 @@ namespace BLL.DataSourceManager
                         var sqlGenerator = new SqlGenerator();
                         var sqlGernerate = sqlGenerator.GetSql((DataSourceViewModel)dataSourceOrJSonObject, conditionParamsAndValues);
                         conditionParamsAndValues = sqlGenerator.InParameters;
+                        if (sqlGernerate.Entity == null)
+                            throw new McmsException(sqlGernerate.Text);
                         var sqlParam = (SqlParam)sqlGernerate.Entity;
                         result.Sql = sqlParam.SqlString;
                         returnTable = ToDataTable(sqlParam);
@@ -617,6 +619,8 @@ namespace BLL.DataSourceManager
                         var sqlGenerator = new SqlGenerator();
                         var sqlGernerate = sqlGenerator.GetSql((JSonObject)dataSourceOrJSonObject, conditionParamsAndValues);
                         conditionParamsAndValues = sqlGenerator.InParameters;
+                        if (sqlGernerate.Entity == null)
+                            throw new McmsException(sqlGernerate.Text);
                         var sqlParam = (SqlParam)sqlGernerate.Entity;
                         result.Sql = sqlParam.SqlString;
                         returnTable = ToDataTable(sqlParam);

@@ -44,6 +44,18 @@ namespace BLL.DataSourceManager
             return realValue;
         }
 
+        /// <summary>
+        /// Kolon adını NameValue listesinden gelen parametreye göre üretir; dışarıdan gelen ad her parçası köşeli parantez içinde yazılır
+        /// </summary>
+        public static string ToColumnName(this string column, NameValueCollection inParameters)
+        {
+            string realValue = column.ToValue(inParameters);
+            if (realValue == null || !column.IsParmetric(inParameters))
+                return realValue;
+
+            return string.Join(".", realValue.Split('.').Select(i => "[" + i.Trim('[', ']').Replace("]", "]]") + "]"));
+        }
+
         public static StringBuilder TrimLast(this StringBuilder builder, int lenght)
         {
             if (builder.Length == 0)

@@ -155,7 +155,10 @@ namespace BLL.DataSourceManager
                         result.Alerts.AddRange(singleResult.Alerts);
                         result.ResultCode = ResultCode.SaveException;
                     }
-                    effectedRow++;
+                    else
+                    {
+                        effectedRow++;
+                    }
                 }
                 result.Entity = effectedRow;
             }

@@ -4,10 +4,12 @@ using System.Collections.Specialized;
 using System.Data;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Web;
 using DbExtensions;
 using MCMS.Common;
 using MCMS.Common.Cache;
+using MCMS.Common.Exceptions;
 using MCMS.Common.Extension;
 using MCMS.Common.Helper;
 using MCMS.Common.Json;
@@ -27,6 +29,8 @@ namespace BLL.DataSourceManager
         private const string TableExtensionName = "History";
 
         private const string ListKey = "AllList";
+
+        private static readonly string[] Criterias = { "=", "<>", "!=", ">", "<", ">=", "<=", "IN", "LIKE" };
 
         #endregion
 
@@ -195,7 +199,7 @@ namespace BLL.DataSourceManager
                 }
                 while (_paramsList.Contains(randomText));
 
-                result += columnName.Replace('.', '_') + randomText;
+                result += Regex.Replace(columnName, @"\W", "_") + randomText;
                 _paramsList.Add(randomText);
             }
             return result;
@@ -725,18 +729,25 @@ namespace BLL.DataSourceManager
                 //filterin değeri üretildi
                 var value = f.Value.ToValue(InParameters);
 
+                //Parametrik kriter yalnızca bilinen operatörlerden biri olabilir
+                var criteria = f.Criteria.ToValue(InParameters);
+                if (f.Criteria.IsParmetric(InParameters) && !Criterias.Contains(criteria))
+                {
+                    throw new McmsException("Geçersiz filtre kriteri");
+                }
+
                 if (value == null)
                 {
-                    if (f.Criteria == "<>")
+                    if (criteria == "<>")
                     {
                         //Value değeri null ise is notnull yazılmalı
-                        where.Append(f.Column.ToValue(InParameters));
+                        where.Append(f.Column.ToColumnName(InParameters));
                         where.Append(" IS NOT NULL");
                     }
                     else
                     {
                         //Value değeri null ise is null yazılmalı
-                        where.Append(f.Column.ToValue(InParameters));
+                        where.Append(f.Column.ToColumnName(InParameters));
                         where.Append(" ");
                         where.Append(" IS ");
                         where.Append(" ");
@@ -748,24 +759,25 @@ namespace BLL.DataSourceManager
                     if (!IsRunningSite) //Preview ise tablo isimleri tekilname ile değiştirilmeli
                     {
                         //filterin columnu düzeltiliyor
-                        var column = GetTableAndColumnName(f.Column.ToValue(InParameters));
+                        var column = GetTableAndColumnName(f.Column.ToColumnName(InParameters));
                         f.Column = column;
                     }
 
-                    switch (f.Criteria)
+                    switch (criteria)
                     {
                         //Case Between OR IN
                         case "IN":
                             var values = f.Value.ToValue(InParameters).Split(',');
-                            where.Append(f.Column.ToValue(InParameters));
+                            where.Append(f.Column.ToColumnName(InParameters));
                             where.Append(" ");
-                            where.Append(f.Criteria);
+                            where.Append(criteria);
                             where.Append(" ");
                             where.Append("(");
 
                             foreach (var val in values)
                             {
-                                var paramName = GetParamName(f.Column, val);
+                                //Her değer kendi parametresini almalı, parametrik kolonun adı ortak olduğu için $ kaldırılıyor
+                                var paramName = GetParamName(f.Column.Replace("$", ""), val);
                                 where.Append(paramName);
                                 where.Append(",");
 
@@ -780,9 +792,9 @@ namespace BLL.DataSourceManager
                         default:
                             //Base fitler
                             var paramNameDef = GetParamName(f.Column, f.Value);
-                            where.Append(f.Column.ToValue(InParameters));
+                            where.Append(f.Column.ToColumnName(InParameters));
                             where.Append(" ");
-                            where.Append(f.Criteria);
+                            where.Append(criteria);
                             where.Append(" ");
                             where.Append(paramNameDef);
                             if (SqlParams.NameValues.All(i => i.Name != paramNameDef))
@@ -1163,7 +1175,7 @@ namespace BLL.DataSourceManager
                 var param = GetParamName(column.Name, column.Value);
 
                 updateSet.Append("[");
-                updateSet.Append(column.Name.ToValue(InParameters));
+                updateSet.Append(column.Name.ToValue(InParameters).Replace("]", "]]"));
                 updateSet.Append("]");
                 updateSet.Append("=");
                 updateSet.Append(param);
