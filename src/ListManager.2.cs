@@ -258,7 +258,7 @@ namespace BLL
             //Between With Min Filters
             foreach (var filter in filters.Where(f => f.Key.Contains("Min")))
             {
-                if ((!ReferenceEquals(filter.Value, "")))
+                if ((!Equals(filter.Value, "")))
                 {
                     int columnId = int.Parse(filter.Key.Replace("FilterMin", ""));
                     ListColumnViewModel listColumn =

@@ -172,7 +172,7 @@ namespace BLL
             {
                 length = 5;
             }
-            return new string(Enumerable.Range(0, length).Select(_ => (char)Random.Next(48, 57)).ToArray());
+            return new string(Enumerable.Range(0, length).Select(_ => (char)Random.Next(48, 58)).ToArray());
         }
 
         private static string GenerateUniqueValue(int listId, Guid? contentId, Guid siteLanguageId, ListColumnViewModel listColumn, string fieldValue)
@@ -183,7 +183,7 @@ namespace BLL
                 return fieldValue;
             }
             fieldValue = $"{fieldValue}-{RandomString(charLength.Value)}";
-            while (CheckLiveForValue(listId, contentId, siteLanguageId, listColumn, fieldValue))
+            if (CheckLiveForValue(listId, contentId, siteLanguageId, listColumn, fieldValue))
             {
                 fieldValue = GenerateUniqueValue(listId, contentId, siteLanguageId, listColumn, fieldValue);
             }

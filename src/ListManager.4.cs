@@ -26,6 +26,11 @@ namespace BLL
 {
     public partial class ListManager
     {
+        /// <summary>
+        /// Extensions the web server runs as code; a file column saved under the site does not take them
+        /// </summary>
+        private static readonly string[] ExecutableFileExtensions = { ".asp", ".aspx", ".ashx", ".asmx", ".axd", ".cshtml", ".vbhtml", ".svc" };
+
         public static InsertResult InsertListItem(int listId, Guid? contentId, Guid siteLanguageId, NameValueCollection values, UserViewModel user, HttpFileCollectionBase files)
         {
 
@@ -118,13 +123,17 @@ namespace BLL
                                     parser.Compile();
                                     result2 = parser.Eval();
                                 }
-                                catch (Exception)
+                                catch (Exception ex)
                                 {
                                     if (listColumn.FieldName == "Title")
                                     {
                                         result2 = DateTime.Now;
                                     }
-
+                                    else
+                                    {
+                                        result.Alerts.Add(new Alert(listColumn.Title + " varsayılan değeri hesaplanamadı: " + ex.Message, NotificationType.Failed));
+                                        continue;
+                                    }
                                 }
 
                                 if (listColumn.IsUnique)
@@ -314,6 +323,10 @@ namespace BLL
                                                     br.Dispose();
                                                     stream.Close();
                                                     stream.Dispose();
+                                                }
+                                                else if (ExecutableFileExtensions.Contains(Path.GetExtension(files[listColumn.FieldName].FileName).ToLowerInvariant()))
+                                                {
+                                                    result.Alerts.Add(new Alert(listColumn.Title + " için bu dosya türü yüklenemez.", NotificationType.Failed));
                                                 }
                                                 else
                                                 {

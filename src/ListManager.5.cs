@@ -208,10 +208,15 @@ namespace BLL
                                 ce.Compile();
                                 result0 = ce.Eval();
                             }
-                            catch (Exception)
+                            catch (Exception ex)
                             {
                                 if (listColumn.FieldName == "Title")
                                     result0 = DateTime.Now;
+                                else
+                                {
+                                    result.Alerts.Add(new Alert(listColumn.Title + " varsayılan değeri hesaplanamadı: " + ex.Message, NotificationType.Error));
+                                    continue;
+                                }
                             }
 
 
@@ -275,6 +280,10 @@ namespace BLL
                                             reader.Dispose();
                                             iStream.Close();
                                             iStream.Dispose();
+                                        }
+                                        else if (ExecutableFileExtensions.Contains(Path.GetExtension(files[listColumn.FieldName].FileName).ToLowerInvariant()))
+                                        {
+                                            result.Alerts.Add(new Alert(listColumn.Title + " için bu dosya türü yüklenemez.", NotificationType.Error));
                                         }
                                         else
                                         {
@@ -436,6 +445,7 @@ namespace BLL
                     }
                     catch (Exception ex)
                     {
+                        result.ResultType = ResultType.Failed;
                         result.Alerts.Add(new Alert() { Message = ex.Message, NotificationType = NotificationType.Error });
                         if (ex.InnerException != null)
                         {

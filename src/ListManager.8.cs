@@ -120,10 +120,10 @@ namespace BLL
             {
                 var entity = new ListPermission();
                 entity.InjectFrom(model);
-                // The return value is always 0, whether or not the delete removed a row.
-                // Exceptions from Delete are not caught here and reach the caller.
+                // Returns 1 once the delete has run, as DeleteListPermission does. Exceptions
+                // from Delete are not caught here and reach the caller.
                 bso.Delete(entity);
-                return 0;
+                return 1;
             }
         }
 

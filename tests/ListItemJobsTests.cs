@@ -197,6 +197,8 @@ namespace Tests
             TaskManager.TakeOver(list.Id, added.ContentId, Editor.Id, TaskType.ListItem);
             var change = ListManager.UpdateListItem(list.Id, added.ContentId, Db.Turkish, Values("Editörün", "Özet"), Editor, null);
             Ok(change.ResultType, change.Alerts);
+            var edited = History(list, added.ContentId).Last();
+            Assert.Equal(new object[] { Db.Admin, Editor.Id }, new[] { edited["CreatedBy"], edited["UpdatedBy"] });
 
             var back = ListManager.RejectListItem(list.Id, added.ContentId, Editor.Id);
             Ok(back.ResultType, back.Alerts);
@@ -474,7 +476,12 @@ namespace Tests
 
             Assert.Equal("Kod Unique değer olmalı", refused.Alerts.Single().Message);
             Ok(suffixed.ResultType, suffixed.Alerts);
-            Assert.Matches("^K1-[0-8]{5}$", (string)History(uniquified, suffixed.ContentId).Single()["Code"]);
+            Assert.Matches("^K1-[0-9]{5}$", (string)History(uniquified, suffixed.ContentId).Single()["Code"]);
+
+            Db.Sql("UPDATE [ListColumn] SET [MaxLength] = 4 WHERE [ListId] = @p0 AND [FieldName] = 'Code'", uniquified.Id);
+            for (var digit = 0; digit < 10; digit++)
+                Db.Sql("INSERT INTO [" + uniquified.TableName + "] ([ContentId], [SiteLanguageId], [Title], [Code]) VALUES (@p0, @p1, 'Dolu', @p2)", Guid.NewGuid(), Db.Turkish, "K1-" + digit);
+            Assert.Equal("Kod Unique değer üretilemedi", Insert(uniquified, Values("Üç", "Özet", "K1")).Alerts.Single().Message);
         }
 
         [Fact]

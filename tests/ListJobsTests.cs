@@ -256,7 +256,7 @@ namespace Tests
             Assert.True(GetListPermissionById(second.Id).AllowDelete);
             Assert.Equal(1, DeleteListPermission(first.Id));
             Assert.Null(GetListPermissionById(first.Id));
-            Assert.Equal(0, DeleteListPermissionModel(second));
+            Assert.Equal(1, DeleteListPermissionModel(second));
             Assert.Empty(GetListPermissionByListId(list.Id));
             Assert.Null(UpdateListPermission(second));
         }

@@ -75,7 +75,7 @@ FROM [List] l CROSS JOIN (
     UNION ALL SELECT N'Title', N'Başlık', 1, 3, 1, 0, 0, 0, 1, 1, 1, 0, 256, N'DateTime.Now()', N'DateTime.Now()'
     UNION ALL SELECT N'Slug', N'Sistemdeki Adı', 1, 4, 1, 0, 0, 0, 0, 0, 0, 1, 256, N'ConvertHelper.ConvertToFriendlyUrl(ContentHelper.GetCurrentColumn(''Title''))', N'ConvertHelper.ConvertToFriendlyUrl(ContentHelper.GetCurrentColumn(''Title''))'
     UNION ALL SELECT N'IsActive', N'Aktif', 25, 6, 0, 0, 0, 0, 1, 1, 0, 0, NULL, NULL, NULL
-    UNION ALL SELECT N'CreatedBy', N'Ekleyen', 1, 13, 0, 1, 1, 0, 0, 0, 0, 0, NULL, N'User.Id', N'User.Id'
+    UNION ALL SELECT N'CreatedBy', N'Ekleyen', 1, 13, 0, 1, 1, 0, 0, 0, 0, 0, NULL, N'User.Id', NULL
     UNION ALL SELECT N'CreateDate', N'Eklenme', 22, 14, 0, 1, 1, 0, 0, 0, 0, 0, NULL, N'DateTime.Now()', NULL
     UNION ALL SELECT N'UpdatedBy', N'Güncelleyen', 1, 15, 0, 1, 1, 0, 1, 1, 0, 0, NULL, N'User.Id', N'User.Id'
     UNION ALL SELECT N'UpdateDate', N'Güncellenme', 22, 16, 0, 1, 1, 0, 1, 1, 0, 0, NULL, N'DateTime.Now()', N'DateTime.Now()'
