@@ -60,8 +60,7 @@ namespace BLL
         {
             using (var bso = new PageBSO())
             {
-                // Despite the name, no IsActive filter is applied here.
-                return bso.GetAll().ToList().ToModel<Page, PageViewModel>();
+                return bso.GetList(x => x.IsActive == true).ToModel<Page, PageViewModel>();
             }
         }
 

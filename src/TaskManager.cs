@@ -211,10 +211,10 @@ namespace BLL
                     }
                     else
                     {
-                        // Without a task the first workflow step decides, and workFlow is not
-                        // null-checked in this branch.
+                        // Without a task the first workflow step decides; a list with no workflow
+                        // gives not suited.
                         var workFlow = ListManager.GetFirstWorkflow(listId);
-                        if (roles.Any(r => r.RoleId == workFlow.RoleId))
+                        if (workFlow != null && roles.Any(r => r.RoleId == workFlow.RoleId))
                             return ListItemTaskStatus.UserIsSuitedContentIsNotAssignedToAnyone;
                     }
                     return ListItemTaskStatus.UserIsNotSuitedNoThingToDo;

@@ -25,6 +25,8 @@ namespace Tests
             Assert.True("Haber Listesi".Like("*LISTE*"));
             Assert.False("Eski Haber".Like("haber*"));
             Assert.True(((string)null).Like("*"));
+            Assert.True("C++ (Yeni)".Like("c++ (yeni)"));
+            Assert.False("Sürüm 1x0".Like("sürüm 1.0"));
         }
 
         [Fact]

@@ -99,7 +99,7 @@ namespace Tests
             Assert.Equal("r,b,a,aa", Of(t, PageManager.GetAllActiveBySiteLanguageId(tr)));
             Assert.Equal(3, SiteManager.GetCountPage(t["r"].Id));
             Assert.Equal(t["a"].Id, SiteManager.GetFirstChildPage(t["r"].Id).Id);
-            Assert.Equal("r,a,b,c,aa,e,e1", Of(t, SiteManager.GetActivePages()));
+            Assert.Equal("r,a,b,aa,e,e1", Of(t, SiteManager.GetActivePages()));
             Assert.Equal("a,r", Of(t, SiteManager.GetParentPage(t["aa"].Id)));
             Assert.Equal("e1,e", Of(t, SiteManager.GetPageBySiteLanguageId(en)));
             Assert.Equal(t["aa"].Id, SiteManager.GetPageByFullPath(t["aa"].FullPath).Id);

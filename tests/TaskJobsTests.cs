@@ -142,6 +142,7 @@ namespace Tests
 
             var bare = ListManager.InsertList(new ListViewModel { Title = "Akışsız", TableName = Db.Unique("L"), Type = 1, IsActive = true, CreatedBy = Db.Admin, UpdatedBy = Db.Admin, CreateDate = DateTime.Now });
             Assert.Equal(S.UserIsNotSuitedNoThingToDo, Status(bare, null, user));
+            Assert.Equal(S.UserIsNotSuitedNoThingToDo, Status(bare, ListManager.InsertContent(new ContentViewModel()).Id, user));
             Assert.Null(TaskManager.NewTask(bare.Id, Guid.NewGuid(), user.Id, TaskType.NewTask, contentId));
 
             var item = Add(list, user, "Kayıp");
