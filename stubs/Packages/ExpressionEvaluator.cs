@@ -1,5 +1,5 @@
 // A small stand-in for the NuGet package ExpressionEvaluator (which no registry here serves).
-// It holds only the members this project calls (ListManager.4.cs and ListManager.5.cs),
+// It holds only the members this project calls (ListManager.InsertItem.cs and ListManager.UpdateItem.cs),
 // written from those callers: new CompiledExpression(text), RegisterDefaultTypes(),
 // RegisterType(name, instance), Parse(), Compile(), Eval().
 //
