@@ -33,17 +33,17 @@ namespace BLL
 
             if (approveBeforeResult.IsContinue)
             {
-                var updateResult2 = UpdateListItem(list.Id, contentId, siteLanguageId, values, user, files);
+                var saveResult = UpdateListItem(list.Id, contentId, siteLanguageId, values, user, files);
 
-                updateResult.Alerts.AddRange(updateResult2.Alerts);
-                updateResult.ResultType = updateResult2.ResultType;
-                updateResult.AffectedRows = updateResult2.AffectedRows;
+                updateResult.Alerts.AddRange(saveResult.Alerts);
+                updateResult.ResultType = saveResult.ResultType;
+                updateResult.AffectedRows = saveResult.AffectedRows;
 
                 // Returns the save result itself, not the combined one, so alerts gathered from
                 // the before-approve hook are dropped on this path.
-                if (updateResult2.ResultType != ResultType.Valid)
+                if (saveResult.ResultType != ResultType.Valid)
                 {
-                    return updateResult2;
+                    return saveResult;
                 }
 
                 var content = GetContentById(contentId);
@@ -150,8 +150,8 @@ namespace BLL
 
                 // The after-approve hook runs even when the workflow step above caught an
                 // exception, so it may see a content whose task did not advance.
-                var isAfterApprove = dataChangeExecuter.AfterApprove(list.TableName, values, contentId, siteLanguageId, DataState.Update);
-                updateResult.Alerts.AddRange(isAfterApprove.Alerts);
+                var afterApproveResult = dataChangeExecuter.AfterApprove(list.TableName, values, contentId, siteLanguageId, DataState.Update);
+                updateResult.Alerts.AddRange(afterApproveResult.Alerts);
                 return updateResult;
             }
             return updateResult;
@@ -420,8 +420,8 @@ Where Id=@p0
             // Adds an empty entry for each active language that has no row in the latest bundle,
             // so the caller gets one entry per active language. Rows for inactive languages stay
             // in the result without a slug.
-            var activesiteLanguages = SiteManager.GetActiveSiteLanguages();
-            foreach (var siteLanguage in activesiteLanguages)
+            var activeSiteLanguages = SiteManager.GetActiveSiteLanguages();
+            foreach (var siteLanguage in activeSiteLanguages)
             {
                 if (result.Any(l => l.SiteLanguageContentId == siteLanguage.ContentId))
                 {

@@ -53,7 +53,7 @@ namespace BLL
                     select new {typeViewModel, q};
                 listColumns = listColumns.Where(c => c.q.ListId == listId);
 
-                var _listColumns = listColumns.Select(c => new ListColumnViewModel
+                return listColumns.Select(c => new ListColumnViewModel
                 {
                     Id = c.q.Id,
                     Title = c.q.Title,
@@ -87,8 +87,7 @@ namespace BLL
                     DefaultInsertValue = c.q.DefaultInsertValue,
                     DefaultUpdateValue = c.q.DefaultUpdateValue,
                     IsStoredInDb = c.q.IsStoredInDb
-                });
-                return _listColumns.ToList();
+                }).ToList();
             }
         }
 
@@ -258,7 +257,7 @@ namespace BLL
             //Between With Min Filters
             foreach (var filter in filters.Where(f => f.Key.Contains("Min")))
             {
-                if ((!Equals(filter.Value, "")))
+                if (!Equals(filter.Value, ""))
                 {
                     int columnId = int.Parse(filter.Key.Replace("FilterMin", ""));
                     ListColumnViewModel listColumn =

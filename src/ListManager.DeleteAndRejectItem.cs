@@ -33,15 +33,15 @@ namespace BLL {
                                                 FROM [" + list.TableName + @"History] 
 												Where BundleGuid=@p0
                                                 ", bundleGuid).ToList();
-                var allSiteLanguages = SiteManager.GetActiveSiteLanguages();
-                foreach (var siteLanguage in allSiteLanguages) {
+                var activeSiteLanguages = SiteManager.GetActiveSiteLanguages();
+                foreach (var siteLanguage in activeSiteLanguages) {
                     if (siteLanguages.Any(l => l.SiteLanguageContentId == siteLanguage.ContentId)) {
                         // Only the first row with a matching language is filled in; further rows
                         // for the same language stay as read.
-                        var tempItem = siteLanguages.First(l => l.SiteLanguageContentId == siteLanguage.ContentId);
-                        tempItem.SiteLanguageSlug = string.IsNullOrEmpty(siteLanguage.Slug) ? "Kök" : siteLanguage.Slug;
-                        tempItem.SiteLanguageContentId = siteLanguage.ContentId;
-                        tempItem.Name = "";
+                        var listVersionSiteLanguage = siteLanguages.First(l => l.SiteLanguageContentId == siteLanguage.ContentId);
+                        listVersionSiteLanguage.SiteLanguageSlug = string.IsNullOrEmpty(siteLanguage.Slug) ? "Kök" : siteLanguage.Slug;
+                        listVersionSiteLanguage.SiteLanguageContentId = siteLanguage.ContentId;
+                        listVersionSiteLanguage.Name = "";
                     }
                 }
                 return siteLanguages;
@@ -95,7 +95,7 @@ namespace BLL {
                     using (var dbContext = new MCMSContext()) {
                         var list = GetListById(listId);
                         var columns = GetListColumnsByListId(listId);
-                        var con = ((SqlConnection)dbContext.Database.Connection);
+                        var con = (SqlConnection)dbContext.Database.Connection;
                         var cmd = new SqlCommand("", con);
                         var updateCommandColumns = new StringBuilder();
                         cmd.CommandText = "DELETE FROM " + " [" + list.TableName + "History] " + " ";
@@ -190,24 +190,24 @@ namespace BLL {
             // History records the task's creation and its first step before the version copy is
             // taken.
             using (var taskHistoryBso = new TaskHistoryBSO()) {
-                taskHistoryBso.InsertTaskHistoryFromTask(taskViewModel, 1);
-                taskHistoryBso.InsertTaskHistoryFromTask(taskViewModel, 2);
+                taskHistoryBso.InsertTaskHistoryFromTask(taskViewModel, (int)TaskHistoryType.ListItemCreated);
+                taskHistoryBso.InsertTaskHistoryFromTask(taskViewModel, (int)TaskHistoryType.TakeTask);
             }
             contentViewModel.TaskId = taskViewModel.Id;
             contentViewModel = UpdateContent(contentViewModel);
             // The copy is taken under the same bundle guid that was given to the new task, tying
             // the snapshot to this workflow run.
             TakeVersionCopy(listId, contentId, bundleGuid);
-            using (var listWorkflowManager = new ListWorkflowBSO()) {
+            using (var listWorkflowBso = new ListWorkflowBSO()) {
                 using (var taskBso = new TaskBSO()) {
                     try {
-                        var currentListWorkFlow = listWorkflowManager.GetListWorkflowById(taskViewModel.WfId);
+                        var currentListWorkFlow = listWorkflowBso.GetListWorkflowById(taskViewModel.WfId);
                         // The next step is the active list workflow with the smallest Order
                         // greater than the current one. With no such step the item is removed from
                         // live at once; otherwise the task moves on and waits for the next step's
                         // approval.
-                        var nextListWorkFlow = listWorkflowManager.GetList(lw => lw.ListId == listId && lw.Order > currentListWorkFlow.Order).OrderBy(lw => lw.Order).FirstOrDefault();
-                        if (nextListWorkFlow == null) {
+                        var nextListWorkflow = listWorkflowBso.GetList(lw => lw.ListId == listId && lw.Order > currentListWorkFlow.Order).OrderBy(lw => lw.Order).FirstOrDefault();
+                        if (nextListWorkflow == null) {
 
                             // Live removal comes before the content flags change; if it throws,
                             // the catch returns a failure with the content still pointing at the
@@ -219,39 +219,38 @@ namespace BLL {
                             // Unpublish only takes the item off live; Delete also marks the
                             // content as deleted.
                             if (taskType == TaskType.Delete) contentViewModel.IsDeleted = true;
-                            var newContent = new Content();
-                            StaticValueInjecter.InjectFrom(newContent, contentViewModel);
+                            var contentForUpdate = new Content();
+                            StaticValueInjecter.InjectFrom(contentForUpdate, contentViewModel);
                             using (var contentBso = new ContentBSO()) {
-                                contentBso.Update(newContent);
+                                contentBso.Update(contentForUpdate);
                             }
                             using (var taskHistoryBso = new TaskHistoryBSO()) {
-                                // The numbers passed to task history are action type codes; the
-                                // final step writes two entries before the task is marked
+                                // The final step writes two entries before the task is marked
                                 // terminated.
                                 taskHistoryBso.InsertTaskHistoryFromTask(taskViewModel,
-                                    64);
+                                    (int)TaskActionType.Approved);
                                 taskHistoryBso.InsertTaskHistoryFromTask(taskViewModel,
-                                    256);
+                                    (int)TaskActionType.PublishFinished);
                             }
                             taskViewModel.IsTerminated = true;
-                            var finalTask = new MCMS.Common.Models.DbModels.Task();
-                            StaticValueInjecter.InjectFrom(finalTask, taskViewModel);
-                            taskBso.Update(finalTask);
+                            var taskForUpdate = new MCMS.Common.Models.DbModels.Task();
+                            StaticValueInjecter.InjectFrom(taskForUpdate, taskViewModel);
+                            taskBso.Update(taskForUpdate);
 
                         } else {
                             using (var taskHistoryBso = new TaskHistoryBSO()) {
                                 taskHistoryBso.InsertTaskHistoryFromTask(taskViewModel,
-                                    64);
+                                    (int)TaskActionType.Approved);
                             }
                             // Clearing BundleGuid and the assignment leaves the task unclaimed at
                             // the next step, so a user there has to take it before approving.
-                            taskViewModel.WfId = nextListWorkFlow.Id;
+                            taskViewModel.WfId = nextListWorkflow.Id;
                             taskViewModel.BundleGuid = null;
                             taskViewModel.AssignedTo = null;
                             taskViewModel.AssignedDate = null;
-                            var newTask = new MCMS.Common.Models.DbModels.Task();
-                            StaticValueInjecter.InjectFrom(newTask, taskViewModel);
-                            taskBso.Update(newTask);
+                            var taskForUpdate = new MCMS.Common.Models.DbModels.Task();
+                            StaticValueInjecter.InjectFrom(taskForUpdate, taskViewModel);
+                            taskBso.Update(taskForUpdate);
                         }
                         result.ResultType = ResultType.Başarılı;
                         return result;
@@ -313,34 +312,34 @@ namespace BLL {
                 // Rejection steps back to the previous workflow by the current step's role. When
                 // there is none the task is terminated and the content released by clearing
                 // TaskId.
-                var nextListWorkflow = GetPrevWorkflow(listId, currentListWorkflow.RoleId);
+                var previousListWorkflow = GetPrevWorkflow(listId, currentListWorkflow.RoleId);
                 using (var taskHistoryBso = new TaskHistoryBSO()) {
                     taskHistoryBso.InsertTaskHistoryFromTask(approveTask, 128);
                 }
-                if (nextListWorkflow == null) {
+                if (previousListWorkflow == null) {
                     approveTask.IsTerminated = true;
                     TaskManager.UpdateFromViewModel(approveTask);
                     approveTask = TaskManager.GetTaskById(approveTask.Id);
                     using (var taskHistoryBso = new TaskHistoryBSO()) {
-                        taskHistoryBso.InsertTaskHistoryFromTask(approveTask, 256);
+                        taskHistoryBso.InsertTaskHistoryFromTask(approveTask, (int)TaskActionType.PublishFinished);
                     }
                     contentViewModel.TaskId = null;
-                    var newContent = new Content();
-                    StaticValueInjecter.InjectFrom(newContent, contentViewModel);
+                    var contentForUpdate = new Content();
+                    StaticValueInjecter.InjectFrom(contentForUpdate, contentViewModel);
                     using (var contentBso = new ContentBSO()) {
-                        contentBso.Update(newContent);
+                        contentBso.Update(contentForUpdate);
                     }
                 } else {
 
-                    approveTask.WfId = nextListWorkflow.Id;
+                    approveTask.WfId = previousListWorkflow.Id;
                 }
                 // The task is unassigned in both branches so that whoever owns the receiving step
                 // has to take it again.
                 approveTask.AssignedTo = null;
                 using (var taskBso = new TaskBSO()) {
-                    var newTask = new MCMS.Common.Models.DbModels.Task();
-                    StaticValueInjecter.InjectFrom(newTask, approveTask);
-                    taskBso.Update(newTask);
+                    var taskForUpdate = new MCMS.Common.Models.DbModels.Task();
+                    StaticValueInjecter.InjectFrom(taskForUpdate, approveTask);
+                    taskBso.Update(taskForUpdate);
                 }
 
                 result.ResultType = ResultType.Başarılı;
@@ -361,7 +360,7 @@ namespace BLL {
             ContentViewModel contentViewModel = GetContentById(contentId);
             var taskViewModel = TaskManager.GetTaskById(contentViewModel.TaskId.Value);
             using (var dbContext = new MCMSContext()) {
-                var con = ((SqlConnection)dbContext.Database.Connection);
+                var con = (SqlConnection)dbContext.Database.Connection;
                 try {
                     con.Open();
                     var cmd = new SqlCommand();
@@ -407,7 +406,7 @@ namespace BLL {
                 var permissions = bso.GetAll().ToList();
                 // Each permission is mapped into a new view model by ValueInjecter; an empty table
                 // gives an empty list.
-                var viewModels = permissions.Select(x => (object)new ListPermissionViewModel().InjectFrom(x))
+                var viewModels = permissions.Select(x => new ListPermissionViewModel().InjectFrom(x))
                                               .Cast<ListPermissionViewModel>()
                                               .ToList();
                 return viewModels;

@@ -92,13 +92,13 @@ namespace BLL
 
                     var sqlconn = dbLocal.Database.Connection as SqlConnection;
 
-                    var dateTimeStampIndex = listColumns.FindIndex(i => i.FieldName == "Title" && string.IsNullOrWhiteSpace(i.DefaultInsertValue));
-                    if (dateTimeStampIndex > -1) { listColumns[dateTimeStampIndex].DefaultInsertValue = "DateTime.Now()"; }
+                    var titleColumnIndex = listColumns.FindIndex(i => i.FieldName == "Title" && string.IsNullOrWhiteSpace(i.DefaultInsertValue));
+                    if (titleColumnIndex > -1) { listColumns[titleColumnIndex].DefaultInsertValue = "DateTime.Now()"; }
 
                     var cmd = new SqlCommand("", sqlconn);
 
                     var fieldNames = new StringBuilder();
-                    var values1 = new StringBuilder();
+                    var insertValues = new StringBuilder();
 
                     foreach (var listColumn in listColumns)
                     {
@@ -110,7 +110,7 @@ namespace BLL
 
                             if (listColumn.DefaultInsertValue != null && key.IsNull())
                             {
-                                object result2 = null;
+                                object defaultValue = null;
                                 try
                                 {
                                     var parser = new CompiledExpression(listColumn.DefaultInsertValue);
@@ -121,13 +121,13 @@ namespace BLL
                                     parser.RegisterType("ConvertHelper", new BLL.Helpers.ConvertHelper());
                                     parser.Parse();
                                     parser.Compile();
-                                    result2 = parser.Eval();
+                                    defaultValue = parser.Eval();
                                 }
                                 catch (Exception ex)
                                 {
                                     if (listColumn.FieldName == "Title")
                                     {
-                                        result2 = DateTime.Now;
+                                        defaultValue = DateTime.Now;
                                     }
                                     else
                                     {
@@ -138,13 +138,13 @@ namespace BLL
 
                                 if (listColumn.IsUnique)
                                 {
-                                    result2 = CheckForUniqueness(listId, contentId, siteLanguageId, listColumn, result2.ToString(), result.Alerts);
+                                    defaultValue = CheckForUniqueness(listId, contentId, siteLanguageId, listColumn, defaultValue.ToString(), result.Alerts);
                                 }
 
                                 fieldNames.Append((fieldNames.Length == 0 ? "" : ",") + listColumn.FieldName);
-                                values1.Append((values1.Length == 0 ? "" : ",") + "@" + listColumn.Id);
-                                cmd.Parameters.AddWithValue(listColumn.Id.ToString(), result2);
-                                values[listColumn.FieldName] = result2.ToString();
+                                insertValues.Append((insertValues.Length == 0 ? "" : ",") + "@" + listColumn.Id);
+                                cmd.Parameters.AddWithValue(listColumn.Id.ToString(), defaultValue);
+                                values[listColumn.FieldName] = defaultValue.ToString();
 
                             }
                             else
@@ -152,7 +152,7 @@ namespace BLL
                                 if (listColumn.FieldName == "SiteLanguageId")
                                 {
                                     fieldNames.Append((fieldNames.Length == 0 ? "" : ",") + listColumn.FieldName);
-                                    values1.Append((values1.Length == 0 ? "" : ",") + "@" + listColumn.Id);
+                                    insertValues.Append((insertValues.Length == 0 ? "" : ",") + "@" + listColumn.Id);
                                     cmd.Parameters.AddWithValue(listColumn.Id.ToString(), siteLanguageId);
                                 }
 
@@ -173,7 +173,7 @@ namespace BLL
                                         var dtTemp = GetLastListItemVersionByListIdContentId(listId, contentId.Value);
                                         if (dtTemp.Rows.Count > 0)
                                         {
-                                            values1.Append((values1.Length == 0 ? "" : ",") + string.Format("(SELECT {0} FROM {1} WHERE Id={2} )", listColumn.FieldName, list.TableName + "History", dtTemp.Rows[0]["Id"]));
+                                            insertValues.Append((insertValues.Length == 0 ? "" : ",") + string.Format("(SELECT {0} FROM {1} WHERE Id={2} )", listColumn.FieldName, list.TableName + "History", dtTemp.Rows[0]["Id"]));
                                         }
                                     }
                                     else if (listColumn.IsRequired)
@@ -184,7 +184,7 @@ namespace BLL
                                 else if (values[listColumn.FieldName] == null && listColumn.Type != (int)CmsColumnType.Files)
                                 {
                                     fieldNames.Append((fieldNames.Length == 0 ? "" : ",") + listColumn.FieldName);
-                                    values1.Append((values1.Length == 0 ? "" : ",") + "@" + listColumn.Id);
+                                    insertValues.Append((insertValues.Length == 0 ? "" : ",") + "@" + listColumn.Id);
                                     cmd.Parameters.AddWithValue(listColumn.Id.ToString(), DBNull.Value);
                                 }
                                 else
@@ -196,12 +196,12 @@ namespace BLL
                                         value = CheckForUniqueness(listId, contentId, siteLanguageId, listColumn, value, result.Alerts);
                                     }
 
-                                    if (listColumn.MinLength != null && (values[listColumn.FieldName].Length < listColumn.MinLength) && listColumn.MinLength != null)
+                                    if (listColumn.MinLength != null && (values[listColumn.FieldName].Length < listColumn.MinLength))
                                     {
                                         result.Alerts.Add(new Alert(listColumn.Title + " Minimum Uzunluk : " + listColumn.MinLength, NotificationType.Failed));
                                     }
 
-                                    if (listColumn.MaxLength != null && (values[listColumn.FieldName].Length > listColumn.MaxLength) && listColumn.MaxLength != null)
+                                    if (listColumn.MaxLength != null && (values[listColumn.FieldName].Length > listColumn.MaxLength))
                                     {
                                         result.Alerts.Add(new Alert(listColumn.Title + " Maximum Uzunluk : " + listColumn.MaxLength, NotificationType.Failed));
                                     }
@@ -210,7 +210,7 @@ namespace BLL
                                     {
                                         var valueDateTime = new DateTime();
                                         fieldNames.Append((fieldNames.Length == 0 ? "" : ",") + listColumn.FieldName);
-                                        values1.Append((values1.Length == 0 ? "" : ",") + "@" + listColumn.Id);
+                                        insertValues.Append((insertValues.Length == 0 ? "" : ",") + "@" + listColumn.Id);
                                         if (DateTime.TryParse(value, out valueDateTime))
                                         {
                                             cmd.Parameters.AddWithValue(listColumn.Id.ToString(), valueDateTime);
@@ -223,7 +223,7 @@ namespace BLL
                                     else if (listColumn.Type == (int)CmsColumnType.Money)
                                     {
                                         fieldNames.Append((fieldNames.Length == 0 ? "" : ",") + listColumn.FieldName);
-                                        values1.Append((values1.Length == 0 ? "" : ",") + "@" + listColumn.Id);
+                                        insertValues.Append((insertValues.Length == 0 ? "" : ",") + "@" + listColumn.Id);
                                         decimal valueDecimal;
                                         if (decimal.TryParse(value, out valueDecimal))
                                         {
@@ -244,7 +244,7 @@ namespace BLL
                                     else if (listColumn.Type == (int)CmsColumnType.HTML || listColumn.Type == (int)CmsColumnType.Summernote)
                                     {
                                         fieldNames.Append((fieldNames.Length == 0 ? "" : ",") + listColumn.FieldName);
-                                        values1.Append((values1.Length == 0 ? "" : ",") + "@" + listColumn.Id);
+                                        insertValues.Append((insertValues.Length == 0 ? "" : ",") + "@" + listColumn.Id);
                                         if (string.IsNullOrEmpty(value))
                                         {
                                             cmd.Parameters.AddWithValue(listColumn.Id.ToString(), DBNull.Value);
@@ -266,7 +266,7 @@ namespace BLL
                                                 result.Alerts.Add(new Alert(listColumn.Title + " Alanı boş geçilemez.", NotificationType.Failed));
                                             }
                                             fieldNames.Append((fieldNames.Length == 0 ? "" : ",") + listColumn.FieldName);
-                                            values1.Append((values1.Length == 0 ? "" : ",") + "@" + listColumn.Id);
+                                            insertValues.Append((insertValues.Length == 0 ? "" : ",") + "@" + listColumn.Id);
 
                                             if (listColumn.IsStoredInDb)
                                             {
@@ -291,7 +291,7 @@ namespace BLL
                                                         var dtTemp = GetLastListItemVersionByListIdContentId(listId, contentId.Value);
                                                         if (dtTemp.Rows.Count > 0)
                                                         {
-                                                            values1.Append((values1.Length == 0 ? "" : ",") + string.Format("(SELECT {0} FROM {1} WHERE Id={2} )", listColumn.FieldName, list.TableName + "History", dtTemp.Rows[0]["Id"]));
+                                                            insertValues.Append((insertValues.Length == 0 ? "" : ",") + string.Format("(SELECT {0} FROM {1} WHERE Id={2} )", listColumn.FieldName, list.TableName + "History", dtTemp.Rows[0]["Id"]));
                                                         }
                                                     }
                                                     else if (listColumn.IsRequired)
@@ -304,13 +304,13 @@ namespace BLL
                                             if (value != null)
                                             {
                                                 fieldNames.Append((fieldNames.Length == 0 ? "" : ",") + listColumn.FieldName);
-                                                values1.Append((values1.Length == 0 ? "" : ",") + "@" + listColumn.Id);
+                                                insertValues.Append((insertValues.Length == 0 ? "" : ",") + "@" + listColumn.Id);
                                                 cmd.Parameters.AddWithValue(listColumn.Id.ToString(), value);
                                             }
                                             else
                                             {
                                                 fieldNames.Append((fieldNames.Length == 0 ? "" : ",") + listColumn.FieldName);
-                                                values1.Append((values1.Length == 0 ? "" : ",") + "@" + listColumn.Id);
+                                                insertValues.Append((insertValues.Length == 0 ? "" : ",") + "@" + listColumn.Id);
 
                                                 if (listColumn.IsStoredInDb)
                                                 {
@@ -357,7 +357,7 @@ namespace BLL
                                     {
                                         fieldNames.Append((fieldNames.Length == 0 ? "" : ",") + listColumn.FieldName);
 
-                                        values1.Append((values1.Length == 0 ? "" : ",") + "@" + listColumn.Id);
+                                        insertValues.Append((insertValues.Length == 0 ? "" : ",") + "@" + listColumn.Id);
                                         if (listColumn.Type == (int)CmsColumnType.Password)
                                         {
                                             value = System.Web.Security.FormsAuthentication.HashPasswordForStoringInConfigFile(value, "md5");
@@ -375,14 +375,14 @@ namespace BLL
                     }
 
                     fieldNames.Append(",BundleGuid");
-                    values1.Append(",@BundleGuid");
+                    insertValues.Append(",@BundleGuid");
 
                     fieldNames.Append(",ContentId");
-                    values1.Append(",@ContentId");
+                    insertValues.Append(",@ContentId");
 
                     fieldNames.Append(")");
 
-                    cmd.CommandText = "INSERT INTO [" + list.TableName + "History] (" + fieldNames + " VALUES (" + values1 + ") SELECT SCOPE_IDENTITY()";
+                    cmd.CommandText = "INSERT INTO [" + list.TableName + "History] (" + fieldNames + " VALUES (" + insertValues + ") SELECT SCOPE_IDENTITY()";
 
                     try
                     {
@@ -463,8 +463,8 @@ namespace BLL
                             }
                             using (var bso = new MCMS.BOL.TaskHistoryBSO())
                             {
-                                bso.InsertTaskHistoryFromTask(newTask, (int)TaskHistoryType.ListItemCreated, (string)null);
-                                bso.InsertTaskHistoryFromTask(newTask, (int)TaskHistoryType.TakeTask, (string)null);
+                                bso.InsertTaskHistoryFromTask(newTask, (int)TaskHistoryType.ListItemCreated, null);
+                                bso.InsertTaskHistoryFromTask(newTask, (int)TaskHistoryType.TakeTask, null);
                             }
 
                             content.TaskId = newTask.Id;
@@ -480,12 +480,12 @@ namespace BLL
 
                             using (var bso = new MCMS.BOL.TaskHistoryBSO())
                             {
-                                bso.InsertTaskHistoryFromTask(task, (int)TaskHistoryType.TransitionedToFixTask, (string)null);
+                                bso.InsertTaskHistoryFromTask(task, (int)TaskHistoryType.TransitionedToFixTask, null);
                             }
                         }
 
 
-                        result.InsertedId = Convert.ToInt32(insertedId); ;
+                        result.InsertedId = Convert.ToInt32(insertedId);
                         result.ContentId = content.Id;
 
                         result.ResultType = ResultType.Success;

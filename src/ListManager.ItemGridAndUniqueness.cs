@@ -33,10 +33,10 @@ namespace BLL
 
             foreach (var listColumn in listColumns.Where(d => d.IsGrid).ToList().OrderBy(d => d.SortOrder))
             {
-                var currentrelation = listRelations.FirstOrDefault(f => f.ListColumnId == listColumn.Id);
-                if (currentrelation != null)
+                var currentRelation = listRelations.FirstOrDefault(f => f.ListColumnId == listColumn.Id);
+                if (currentRelation != null)
                 {
-                    joinStringColumn.Append(",[t" + currentrelation.Id + "].[Title] as Field_" + listColumn.Id);
+                    joinStringColumn.Append(",[t" + currentRelation.Id + "].[Title] as Field_" + listColumn.Id);
                     joinString.Append(",Field_" + listColumn.Id);
                     joinStringNoAlias.Append(",Field_" + listColumn.Id);
 
@@ -69,7 +69,7 @@ namespace BLL
 								) as MaxBundle ON MaxBundle.BundleGuid=[SiteLanguageHistory].BundleGuid
 							) as LastSiteLanguageHistory  ON   [{0}History].SiteLanguageId=LastSiteLanguageHistory.ContentId and  LastSiteLanguageHistory.ContentId='{4}'  
 			            ) as t{1} ON t{1}.[ContentId]=[{2}History].[{3}] /*AND t{1}.SiteLanguageId=14*/
-                    ", currentrelation.RelatedListTableName, currentrelation.Id, list.TableName, currentrelation.ListColumnName, defaultLanguage));
+                    ", currentRelation.RelatedListTableName, currentRelation.Id, list.TableName, currentRelation.ListColumnName, defaultLanguage));
 
                     continue;
                 }
@@ -221,8 +221,8 @@ namespace BLL
                             command.Parameters.AddWithValue("contentId", contentId);
                         }
                     }
-                    // 9-22 Tarih Tipi Kolonlar
-                    if (listColumn.Type == 9 || listColumn.Type == 22)
+                    // Tarih Tipi Kolonlar
+                    if (listColumn.Type == (int)FieldTypes.DateTime || listColumn.Type == (int)FieldTypes.MultiDateTime)
                     {
                         DateTime date;
                         if (DateTime.TryParse(fieldValue, out date))
@@ -234,12 +234,12 @@ namespace BLL
                             command.Parameters.AddWithValue("p1", DBNull.Value);
                         }
                     }
-                    else if (listColumn.Type == 19)
+                    else if (listColumn.Type == (int)FieldTypes.Decimal)
                     {
-                        decimal integer;
-                        if (decimal.TryParse(fieldValue, out integer))
+                        decimal number;
+                        if (decimal.TryParse(fieldValue, out number))
                         {
-                            command.Parameters.AddWithValue("p1", integer);
+                            command.Parameters.AddWithValue("p1", number);
                         }
                         else
                         {

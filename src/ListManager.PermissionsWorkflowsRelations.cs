@@ -19,7 +19,7 @@ namespace BLL
 
         private static readonly Random Random = new Random();
 
-        #region ListPermission ل
+        #region ListPermission
 
         /// <summary>
         /// Get ListPermission by id
@@ -129,7 +129,7 @@ namespace BLL
 
         #endregion
 
-        #region ListWorkFlow ل
+        #region ListWorkFlow
 
         /// <summary>
         /// Get ListWorkFlow by id
@@ -349,7 +349,7 @@ namespace BLL
         #endregion
 
 
-        #region Content ل
+        #region Content
 
         /// <summary>
         /// Insert Content
@@ -411,7 +411,7 @@ namespace BLL
 
         #endregion
 
-        #region ListRelation ل
+        #region ListRelation
 
         /// <summary>
         /// Insert ListRelation
@@ -506,16 +506,16 @@ namespace BLL
                 // list, so the number of database calls grows with the number of relations.
                 foreach(ListRelation item in listRelationEntity)
                 {
-                    var enitity = new ListRelationViewModel();
-                    enitity.Id = item.Id;
-                    enitity.ListColumnId = item.ListColumnId;
+                    var relation = new ListRelationViewModel();
+                    relation.Id = item.Id;
+                    relation.ListColumnId = item.ListColumnId;
                     // This throws if the column or the related list can no longer be found. The
                     // exception is not caught here.
-                    enitity.ListColumnName = GetListColumnById(item.ListColumnId).FieldName;
-                    enitity.ListId = item.ListId;
-                    enitity.RelatedListId = item.RelatedListId;
-                    enitity.RelatedListTableName = GetListById(item.RelatedListId).TableName;
-                    listRelationModel.Add(enitity);
+                    relation.ListColumnName = GetListColumnById(item.ListColumnId).FieldName;
+                    relation.ListId = item.ListId;
+                    relation.RelatedListId = item.RelatedListId;
+                    relation.RelatedListTableName = GetListById(item.RelatedListId).TableName;
+                    listRelationModel.Add(relation);
                 }
                 return listRelationModel;
             }

@@ -44,12 +44,12 @@ namespace BLL
 
                     if (result != null)
                     {
-                        var q = columns.Where(c => c.FieldName != "Id").Select(c => c.FieldName).ToArray();
-                        var qr = string.Join(",", q);
+                        var fieldNames = columns.Where(c => c.FieldName != "Id").Select(c => c.FieldName).ToArray();
+                        var fieldList = string.Join(",", fieldNames);
 
                         var cmd2 = new SqlCommand();
                         cmd2.Connection = conn;
-                        cmd2.CommandText = "INSERT INTO [" + list.TableName + "History] (" + qr + ",BundleGuid) SELECT " + qr + ", @NewBundleGuid From [" + list.TableName + "History] WHERE BundleGuid=@OldBundleGuid";
+                        cmd2.CommandText = "INSERT INTO [" + list.TableName + "History] (" + fieldList + ",BundleGuid) SELECT " + fieldList + ", @NewBundleGuid From [" + list.TableName + "History] WHERE BundleGuid=@OldBundleGuid";
                         cmd2.Parameters.AddWithValue("NewBundleGuid", guid);
                         cmd2.Parameters.AddWithValue("OldBundleGuid", result);
                         cmd2.ExecuteNonQuery();
@@ -74,22 +74,22 @@ namespace BLL
 
                 var updatedItem = GetListItemByListIdContentIdSitelanguageId(listId, contentId, siteLanguageId);
 
-                var containsNotMultilanguages = columns.Where(l => !l.IsMultiLanguage && l.FieldName != "Id" && l.FieldName != "SiteLanguageId").ToList();
-                if (containsNotMultilanguages.Any())
+                var notMultiLanguageColumns = columns.Where(l => !l.IsMultiLanguage && l.FieldName != "Id" && l.FieldName != "SiteLanguageId").ToList();
+                if (notMultiLanguageColumns.Any())
                 {
                     var conn = ctx.Database.Connection as SqlConnection;
                     try
                     {
                         conn.Open();
 
-                        var q = containsNotMultilanguages.Select(c => "[" + list.TableName + "History]." + c.FieldName + "=SourceTable." + c.FieldName).ToArray();
-                        var qr = string.Join(",", q);
+                        var assignments = notMultiLanguageColumns.Select(c => "[" + list.TableName + "History]." + c.FieldName + "=SourceTable." + c.FieldName).ToArray();
+                        var setList = string.Join(",", assignments);
 
                         var cmd2 = new SqlCommand();
                         cmd2.Connection = conn;
                         cmd2.CommandText = @"UPDATE
                                                             [" + list.TableName + @"History] 
-                                                            SET " + qr + @"
+                                                            SET " + setList + @"
                                                             FROM
                                                                 [" + list.TableName + @"History]
                                                             INNER JOIN
@@ -176,15 +176,15 @@ namespace BLL
 
                     var columns = GetListColumnsByListId(listId);
                     // update olayında date time olanlara updateten önce alanı gireni güncelledik
-                    var titleColumn = columns.FindIndex(i =>
+                    var titleColumnIndex = columns.FindIndex(i =>
                         i.FieldName == "Title" && string.IsNullOrWhiteSpace(i.DefaultUpdateValue));
-                    if (titleColumn > -1)
-                        columns[titleColumn].DefaultUpdateValue = "DateTime.Now()";
+                    if (titleColumnIndex > -1)
+                        columns[titleColumnIndex].DefaultUpdateValue = "DateTime.Now()";
 
 
                     var conn = ctx.Database.Connection as SqlConnection;
                     var cmd = new SqlCommand("", conn);
-                    var dacs = new StringBuilder();
+                    var setList = new StringBuilder();
                     cmd.CommandText = "UPDATE  [" + list.TableName + "History] SET ";
                     foreach (var listColumn in columns)
                     {
@@ -196,7 +196,7 @@ namespace BLL
                         if (listColumn.DefaultUpdateValue != null && string.IsNullOrEmpty(value))
                         {
 
-                            object result0 = null;
+                            object defaultValue = null;
                             try
                             {
                                 var ce = new CompiledExpression(listColumn.DefaultUpdateValue);
@@ -206,12 +206,12 @@ namespace BLL
                                 ce.RegisterType("ConvertHelper", new ConvertHelper());
                                 ce.Parse();
                                 ce.Compile();
-                                result0 = ce.Eval();
+                                defaultValue = ce.Eval();
                             }
                             catch (Exception ex)
                             {
                                 if (listColumn.FieldName == "Title")
-                                    result0 = DateTime.Now;
+                                    defaultValue = DateTime.Now;
                                 else
                                 {
                                     result.Alerts.Add(new Alert(listColumn.Title + " varsayılan değeri hesaplanamadı: " + ex.Message, NotificationType.Error));
@@ -222,30 +222,30 @@ namespace BLL
 
                             if (listColumn.IsUnique)
                             {
-                                value = CheckForUniqueness(listId, contentId, siteLanguageId, listColumn, result0.ToString(),
+                                value = CheckForUniqueness(listId, contentId, siteLanguageId, listColumn, defaultValue.ToString(),
                                    result.Alerts);
                                 cmd.Parameters.AddWithValue(listColumn.Id.ToString(), value);
                             }
                             else
                             {
-                                cmd.Parameters.AddWithValue(listColumn.Id.ToString(), result0);
+                                cmd.Parameters.AddWithValue(listColumn.Id.ToString(), defaultValue);
                             }
-                            dacs.Append((dacs.Length == 0 ? "" : ",") + listColumn.FieldName + "=@" + listColumn.Id);
-                            values[listColumn.FieldName] = result0.ToString();
+                            setList.Append((setList.Length == 0 ? "" : ",") + listColumn.FieldName + "=@" + listColumn.Id);
+                            values[listColumn.FieldName] = defaultValue.ToString();
 
                         }
                         else
                         {
                             if (listColumn.Type == EditorType.File)
                             {
-                                var fileIndex = values.AllKeys.FirstOrDefault(v => v.ToLower(new System.Globalization.CultureInfo("en-US")) == listColumn.FieldName.ToLower(new System.Globalization.CultureInfo("en-US")));
-                                if (fileIndex != null && values[fileIndex] == "remove")
+                                var fileKey = values.AllKeys.FirstOrDefault(v => v.ToLower(new System.Globalization.CultureInfo("en-US")) == listColumn.FieldName.ToLower(new System.Globalization.CultureInfo("en-US")));
+                                if (fileKey != null && values[fileKey] == "remove")
                                 {
                                     if (listColumn.IsRequired)
                                     {
                                         result.Alerts.Add(new Alert(listColumn.Title + " Alanı boş geçilemez.", NotificationType.Error));
                                     }
-                                    dacs.Append((dacs.Length == 0 ? "" : ",") + listColumn.FieldName + "=@" + listColumn.Id);
+                                    setList.Append((setList.Length == 0 ? "" : ",") + listColumn.FieldName + "=@" + listColumn.Id);
                                     if (listColumn.IsStoredInDb)
                                     {
                                         cmd.Parameters.Add(listColumn.Id.ToString(), SqlDbType.VarBinary);
@@ -262,7 +262,7 @@ namespace BLL
 
                                     if (value != null)
                                     {
-                                        dacs.Append((dacs.Length == 0 ? "" : ",") + listColumn.FieldName + "=@" + listColumn.Id);
+                                        setList.Append((setList.Length == 0 ? "" : ",") + listColumn.FieldName + "=@" + listColumn.Id);
                                         cmd.Parameters.AddWithValue(listColumn.Id.ToString(), value);
                                     }
                                     else if (files[listColumn.FieldName] != null)
@@ -274,7 +274,7 @@ namespace BLL
                                             var reader = new BinaryReader(iStream);
                                             imageBytes = reader.ReadBytes(files[listColumn.FieldName].ContentLength);
 
-                                            dacs.Append((dacs.Length == 0 ? "" : ",") + listColumn.FieldName + "=@" + listColumn.Id);
+                                            setList.Append((setList.Length == 0 ? "" : ",") + listColumn.FieldName + "=@" + listColumn.Id);
                                             cmd.Parameters.AddWithValue(listColumn.Id.ToString(), imageBytes);
                                             reader.Close();
                                             reader.Dispose();
@@ -309,7 +309,7 @@ namespace BLL
                                                 Path.GetExtension(files[listColumn.FieldName].FileName));
                                             files[listColumn.FieldName].SaveAs(HostingEnvironment.MapPath("~" + physicalPath));
 
-                                            dacs.Append((dacs.Length == 0 ? "" : ",") + listColumn.FieldName + "=@" + listColumn.Id);
+                                            setList.Append((setList.Length == 0 ? "" : ",") + listColumn.FieldName + "=@" + listColumn.Id);
                                             cmd.Parameters.AddWithValue(listColumn.Id.ToString(), physicalPath);
                                         }
                                     }
@@ -321,7 +321,7 @@ namespace BLL
                                 {
                                     if (listColumn.Type != EditorType.Password || !string.IsNullOrEmpty(value))
                                     {
-                                        dacs.Append((dacs.Length == 0 ? "" : ",") + listColumn.FieldName + "=@" + listColumn.Id);
+                                        setList.Append((setList.Length == 0 ? "" : ",") + listColumn.FieldName + "=@" + listColumn.Id);
                                         if (listColumn.FieldName == "SiteLanguageId")
                                         {
                                             cmd.Parameters.AddWithValue(listColumn.Id.ToString(), 1);
@@ -341,16 +341,16 @@ namespace BLL
                                             {
                                                 if (listColumn.IsUnique)
                                                 {
-                                                    value = CheckForUniqueness(listId, contentId, siteLanguageId, listColumn, value.ToString(),
+                                                    value = CheckForUniqueness(listId, contentId, siteLanguageId, listColumn, value,
                                                         result.Alerts);
                                                 }
-                                                if (listColumn.MinLength != null && values[listColumn.FieldName].Length < (int)listColumn.MinLength)
+                                                if (listColumn.MinLength != null && values[listColumn.FieldName].Length < listColumn.MinLength)
                                                 {
-                                                    result.Alerts.Add(new Alert(listColumn.Title + " Minimum Uzunluk : " + (int)listColumn.MinLength, NotificationType.Error));
+                                                    result.Alerts.Add(new Alert(listColumn.Title + " Minimum Uzunluk : " + listColumn.MinLength, NotificationType.Error));
                                                 }
-                                                if (listColumn.MaxLength != null && values[listColumn.FieldName].Length > (int)listColumn.MaxLength)
+                                                if (listColumn.MaxLength != null && values[listColumn.FieldName].Length > listColumn.MaxLength)
                                                 {
-                                                    result.Alerts.Add(new Alert(listColumn.Title + " Maximum Uzunluk : " + (int)listColumn.MaxLength, NotificationType.Error));
+                                                    result.Alerts.Add(new Alert(listColumn.Title + " Maximum Uzunluk : " + listColumn.MaxLength, NotificationType.Error));
                                                 }
 
                                                 if (listColumn.Type == EditorType.DateTime || listColumn.Type == EditorType.Date)
@@ -431,15 +431,14 @@ namespace BLL
                     {
                         return result;
                     }
-                    cmd.CommandText = cmd.CommandText + dacs + " WHERE ContentId=@contentId AND SiteLanguageId=@siteLanguageId AND BundleGuid=@bundleGuid SELECT @@ROWCOUNT";
+                    cmd.CommandText = cmd.CommandText + setList + " WHERE ContentId=@contentId AND SiteLanguageId=@siteLanguageId AND BundleGuid=@bundleGuid SELECT @@ROWCOUNT";
                     cmd.Parameters.AddWithValue("contentId", contentId);
                     cmd.Parameters.AddWithValue("siteLanguageId", siteLanguageId);
                     cmd.Parameters.AddWithValue("bundleGuid", task.BundleGuid);
                     try
                     {
                         conn.Open();
-                        var l=cmd.ExecuteScalar();
-                        result.AffectedRows = (int) l;
+                        result.AffectedRows = (int)cmd.ExecuteScalar();
                         result.ResultType = ResultType.Ok;
                         UpdateNoMultiLanguageFields(listId, task.BundleGuid.Value, contentId, siteLanguageId);
                     }

@@ -80,8 +80,8 @@ namespace BLL
         {
             // Only the state where the user holds the needed role and nobody holds the item lets
             // this method go on; every other state gives null.
-            var assignedTo = GetListItemTaskStatusByListIdContentIdUserId(listId, contentId, userId);
-            if (assignedTo == null || assignedTo.Value != ListItemTaskStatus.UserIsSuitedContentIsNotAssignedToAnyone)
+            var taskStatus = GetListItemTaskStatusByListIdContentIdUserId(listId, contentId, userId);
+            if (taskStatus == null || taskStatus.Value != ListItemTaskStatus.UserIsSuitedContentIsNotAssignedToAnyone)
                 return null;
 
             var roles = UserManager.GetUserRolesByUserId(userId);
@@ -167,10 +167,10 @@ namespace BLL
             content.LiveBundleGuid = newBundleGuid;
             ListManager.UpdateContent(content);
             ListManager.TakeVersionCopy(listId, contentId, newBundleGuid);
-            using (TaskHistoryBSO tHistoryBSO = new TaskHistoryBSO())
+            using (TaskHistoryBSO taskHistoryBSO = new TaskHistoryBSO())
             {
-                // History gets the value 2 and no comment for each takeover.
-                tHistoryBSO.InsertTaskHistoryFromTask(newTask, 2, null);
+                // History gets a take-task entry and no comment for each takeover.
+                taskHistoryBSO.InsertTaskHistoryFromTask(newTask, (int)TaskHistoryType.TakeTask, null);
             }
             return newTask;
         }
