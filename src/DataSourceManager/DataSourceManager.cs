@@ -1,6 +1,7 @@
 using System.Collections.Specialized;
 using System.Linq.Expressions;
 using MCMS.Common;
+using MCMS.Common.ControlTypes;
 using MCMS.Common.Extension;
 using MCMS.Common.Helper;
 using Newtonsoft.Json;
@@ -36,10 +37,10 @@ namespace BLL.DataSourceManager
         /// </summary>
         private static System.Data.DataTable AssistedLink(System.Data.DataTable dataTable)
         {
-            var listCahce = ListManager.GetAllList();
-            // Only lists of type 3 supply link targets. Each is queried for its Slug and Value
+            var allLists = ListManager.GetAllList();
+            // Only lookup lists supply link targets. Each is queried for its Slug and Value
             // columns, read as Key and Value.
-            var linkableList = listCahce.Where(i => i.Type == 3).ToList();
+            var linkableList = allLists.Where(i => i.Type == (int)ListTypes.LookUp).ToList();
             if (!linkableList.Any()) return dataTable;
             Dictionary<string, string> slugDic = new Dictionary<string, string>();
             foreach (var list in linkableList)
@@ -61,9 +62,9 @@ namespace BLL.DataSourceManager
                             // Slugs are lowercased here and at lookup, so placeholders match
                             // regardless of case. When two lists share a slug, the first list read
                             // keeps it and later ones are ignored.
-                            var normilyzedKey = item.Key.ToLower();
-                            if (!slugDic.ContainsKey(normilyzedKey))
-                                slugDic.Add(normilyzedKey, item.Value);
+                            var normalizedKey = item.Key.ToLower();
+                            if (!slugDic.ContainsKey(normalizedKey))
+                                slugDic.Add(normalizedKey, item.Value);
                         }
                     }
                 }
@@ -91,10 +92,10 @@ namespace BLL.DataSourceManager
                         {
                             var result = regex.Replace(row[column].ToString(), match =>
                             {
-                                var normilyzedKey = match.Groups[1].Value.ToLower();
-                                if (slugDic.ContainsKey(normilyzedKey))
-                                    return slugDic[normilyzedKey];
-                                return normilyzedKey;
+                                var normalizedKey = match.Groups[1].Value.ToLower();
+                                if (slugDic.ContainsKey(normalizedKey))
+                                    return slugDic[normalizedKey];
+                                return normalizedKey;
                             });
                             row[column] = result;
                         }
@@ -337,11 +338,11 @@ namespace BLL.DataSourceManager
                 {
                     Name = procedureParameter.Name.Replace("@", ""),
                     DataSourceId = 0,
-                    DataType = ConverToTalnovioDataType(procedureParameter.DataType),
+                    DataType = ConvertToTalnovioDataType(procedureParameter.DataType),
                     DefaultValue = null,
                     DefaultValueViewModel = new DefaultValueModel
                     {
-                        DataType = ConverToTalnovioDataType(procedureParameter.DataType),
+                        DataType = ConvertToTalnovioDataType(procedureParameter.DataType),
                         Value = ""
                     },
                     Id = 0,
@@ -360,7 +361,7 @@ namespace BLL.DataSourceManager
         /// SQL type names are matched exactly and case-sensitively. Any unlisted type, such as
         /// varchar or datetime, maps to the long HTML data type.
         /// </summary>
-        private static int ConverToTalnovioDataType(string sqlDataTypeName)
+        private static int ConvertToTalnovioDataType(string sqlDataTypeName)
         {
             switch (sqlDataTypeName)
             {
@@ -438,10 +439,10 @@ namespace BLL.DataSourceManager
             using (DataSourceBSO bso = new DataSourceBSO())
             {
                 var sqlGenerator = new SqlGenerator();
-                var sqlGernerateResult = sqlGenerator.GetSql(key, conditionParamsAndValues);
+                var sqlGenerateResult = sqlGenerator.GetSql(key, conditionParamsAndValues);
                 // The generator result is cast without checking its code. A failed generation
                 // fails at the cast or at the query.
-                return bso.ToDataTable((SqlParam)sqlGernerateResult.Entity);
+                return bso.ToDataTable((SqlParam)sqlGenerateResult.Entity);
             }
         }
 
@@ -600,11 +601,11 @@ namespace BLL.DataSourceManager
                     if (dataSourceOrJSonObject is DataSourceViewModel)
                     {
                         var sqlGenerator = new SqlGenerator();
-                        var sqlGernerate = sqlGenerator.GetSql((DataSourceViewModel)dataSourceOrJSonObject, conditionParamsAndValues);
+                        var sqlGenerateResult = sqlGenerator.GetSql((DataSourceViewModel)dataSourceOrJSonObject, conditionParamsAndValues);
                         conditionParamsAndValues = sqlGenerator.InParameters;
-                        if (sqlGernerate.Entity == null)
-                            throw new McmsException(sqlGernerate.Text);
-                        var sqlParam = (SqlParam)sqlGernerate.Entity;
+                        if (sqlGenerateResult.Entity == null)
+                            throw new McmsException(sqlGenerateResult.Text);
+                        var sqlParam = (SqlParam)sqlGenerateResult.Entity;
                         result.Sql = sqlParam.SqlString;
                         returnTable = ToDataTable(sqlParam);
                         foreach (var outParameter in sqlParam.NameValues.Where(i => i.ParameterDirection == ParameterDirection.Output))
@@ -617,11 +618,11 @@ namespace BLL.DataSourceManager
                     else
                     {
                         var sqlGenerator = new SqlGenerator();
-                        var sqlGernerate = sqlGenerator.GetSql((JSonObject)dataSourceOrJSonObject, conditionParamsAndValues);
+                        var sqlGenerateResult = sqlGenerator.GetSql((JSonObject)dataSourceOrJSonObject, conditionParamsAndValues);
                         conditionParamsAndValues = sqlGenerator.InParameters;
-                        if (sqlGernerate.Entity == null)
-                            throw new McmsException(sqlGernerate.Text);
-                        var sqlParam = (SqlParam)sqlGernerate.Entity;
+                        if (sqlGenerateResult.Entity == null)
+                            throw new McmsException(sqlGenerateResult.Text);
+                        var sqlParam = (SqlParam)sqlGenerateResult.Entity;
                         result.Sql = sqlParam.SqlString;
                         returnTable = ToDataTable(sqlParam);
                         if (sqlParam.IsContainVariableList)
@@ -667,7 +668,7 @@ namespace BLL.DataSourceManager
                     {
                         dataSourceSql = sqlGenerator.GetSql((JSonObject)dataSourceOrJSonObject, conditionParamsAndValues);
                     }
-                    var sqlString = (SqlParam)dataSourceSql.Entity;
+                    var sqlParam = (SqlParam)dataSourceSql.Entity;
                     result.ResultMessage = "İşlem başarı ile gerçekleştirilmiştir.";
                     // Writes to list tables go through the list workflow instead of raw SQL, so
                     // workflow rules apply. Other tables run the generated statement directly.
@@ -684,10 +685,9 @@ namespace BLL.DataSourceManager
                             case ActionType.Update:
                                 op = listWorkflowIntegration.Update(sqlGenerator.JSonObject,
                                     conditionParamsAndValues);
-                                var outputId = op.Entity;
                                 // For list updates, the workflow Entity is passed back as
                                 // AffectedRow. It must be non-null here.
-                                parameterCollection.Add("AffectedRow", outputId.ToString());
+                                parameterCollection.Add("AffectedRow", op.Entity.ToString());
                                 break;
                             case ActionType.Insert:
                                 op = listWorkflowIntegration.Insert(sqlGenerator.JSonObject,
@@ -711,7 +711,7 @@ namespace BLL.DataSourceManager
                     }
                     else
                     {
-                        var affectRow = Execute(sqlString);
+                        var affectRow = Execute(sqlParam);
                         parameterCollection.Add("AffectedRow", affectRow.ToString(CultureInfo.InvariantCulture));
                     }
                     // Non-select actions add an empty table so that callers reading Results[0] do
@@ -735,10 +735,10 @@ namespace BLL.DataSourceManager
             var dataSourceSql = sqlGenerator.GetSql(dataSourceId, null);
             // On failure the error text is returned in place of SQL, so callers cannot tell the
             // two apart by type.
-            if (dataSourceSql.ResultCode.ToInt() == ResultCode.Successful.ToInt())
+            if (dataSourceSql.ResultCode == ResultCode.Successful)
             {
-                var sqlString = (SqlParam)dataSourceSql.Entity;
-                return sqlString.SqlString;
+                var sqlParam = (SqlParam)dataSourceSql.Entity;
+                return sqlParam.SqlString;
             }
             return dataSourceSql.Text;
         }
@@ -747,10 +747,10 @@ namespace BLL.DataSourceManager
         {
             var sqlGenerator = new SqlGenerator();
             var dataSourceSql = sqlGenerator.GetSql(dataSource, conditionParamsAndValues);
-            if (dataSourceSql.ResultCode.ToInt() == ResultCode.Successful.ToInt())
+            if (dataSourceSql.ResultCode == ResultCode.Successful)
             {
-                var sqlString = ((SqlParam)dataSourceSql.Entity);
-                return sqlString.SqlString;
+                var sqlParam = (SqlParam)dataSourceSql.Entity;
+                return sqlParam.SqlString;
             }
             return dataSourceSql.Text;
         }
@@ -759,10 +759,10 @@ namespace BLL.DataSourceManager
         {
             var sqlGenerator = new SqlGenerator();
             var dataSourceSql = sqlGenerator.GetSql(jSonObject, conditionParamsAndValues);
-            if (dataSourceSql.ResultCode.ToInt() == ResultCode.Successful.ToInt())
+            if (dataSourceSql.ResultCode == ResultCode.Successful)
             {
-                var sqlString = (SqlParam)dataSourceSql.Entity;
-                return sqlString.SqlString;
+                var sqlParam = (SqlParam)dataSourceSql.Entity;
+                return sqlParam.SqlString;
             }
             return dataSourceSql.Text;
         }

@@ -17,7 +17,7 @@ namespace BLL.DataSourceManager
     {
         private const string TableExtensionName = "History";
 
-        private static readonly Regex alphaNumeric = new Regex("[^a-zA-Z0-9_ -]");
+        private static readonly Regex InvalidNameCharacters = new Regex("[^a-zA-Z0-9_ -]");
 
         public MCMS.Common.Result.OperationResult Delete(JSonObject jSonObject, NameValueCollection conditionParamsAndValues)
         {
@@ -37,18 +37,18 @@ namespace BLL.DataSourceManager
                 prepareJson.Filters.AddRange(jSonObject.Filters);
                 prepareJson.Lists.Add(new List(tableName));
 
-                SqlGenerator dbUtilityGenerator = new SqlGenerator();
-                var generatorResult = dbUtilityGenerator.GetSql(prepareJson, conditionParamsAndValues);
-                var dataTable = (SqlParam)generatorResult.Entity;
-                var dataTable1 = DataSourceManager.ToDataTable(dataTable);
-                var parsedResult = dataTable1.ToCollection<DataTableModel>();
+                SqlGenerator sqlGenerator = new SqlGenerator();
+                var generatorResult = sqlGenerator.GetSql(prepareJson, conditionParamsAndValues);
+                var sqlParam = (SqlParam)generatorResult.Entity;
+                var dataTable = DataSourceManager.ToDataTable(sqlParam);
+                var parsedResult = dataTable.ToCollection<DataTableModel>();
                 string userId = jSonObject.User.ToValue(conditionParamsAndValues);
                 if (userId.IsNull())
                     userId = SettingContext.Current.GuestUserId.ToString();
 
                 tableName = tableName.Replace("[", "").Replace("]", "");
 
-                int effectedRow = 0;
+                int affectedRows = 0;
                 foreach (var model in parsedResult)
                 {
                     var singleResult = ListManager.DeleteAndApproveListItem(tableName, model.ContentId, Guid.Parse(userId));
@@ -58,9 +58,9 @@ namespace BLL.DataSourceManager
                         result.ResultCode = ResultCode.SaveException;
                         break;
                     }
-                    effectedRow++;
+                    affectedRows++;
                 }
-                result.Entity = effectedRow;
+                result.Entity = affectedRows;
             }
             catch (Exception ex)
             {
@@ -84,7 +84,7 @@ namespace BLL.DataSourceManager
                 }
                 var tableName = GetTableName(mainList.Name, true);
 
-                var siteLanugage = jSonObject.Columns.FirstOrDefault(i => GetColumnName(i.Name) == "SiteLanguageId");
+                var siteLanguage = jSonObject.Columns.FirstOrDefault(i => GetColumnName(i.Name) == "SiteLanguageId");
                 JSonObject prepareJson = new JSonObject();
                 prepareJson.Columns.Add(new Column(tableName + ".ContentId", ("ContentId")));
                 prepareJson.Columns.Add(new Column(tableName + ".Title", ("Title")));
@@ -93,15 +93,15 @@ namespace BLL.DataSourceManager
                 prepareJson.Filters.AddRange(jSonObject.Filters);
                 prepareJson.Lists.Add(new List(tableName));
 
-                SqlGenerator dbUtilityGenerator = new SqlGenerator();
-                var generatorResult = dbUtilityGenerator.GetSql(prepareJson, conditionParamsAndValues);
-                var dataTable = (SqlParam)generatorResult.Entity;
-                var dataTable1 = DataSourceManager.ToDataTable(dataTable);
-                var parsedResult = dataTable1.ToCollection<DataTableModel>();
+                SqlGenerator sqlGenerator = new SqlGenerator();
+                var generatorResult = sqlGenerator.GetSql(prepareJson, conditionParamsAndValues);
+                var sqlParam = (SqlParam)generatorResult.Entity;
+                var dataTable = DataSourceManager.ToDataTable(sqlParam);
+                var parsedResult = dataTable.ToCollection<DataTableModel>();
 
                 Guid siteLanguageId = Guid.Empty;
-                if (siteLanugage != null && siteLanugage.Value.ToValue(conditionParamsAndValues).IsNotNull())
-                    siteLanguageId = Guid.Parse(siteLanugage.Value.ToValue(conditionParamsAndValues));
+                if (siteLanguage != null && siteLanguage.Value.ToValue(conditionParamsAndValues).IsNotNull())
+                    siteLanguageId = Guid.Parse(siteLanguage.Value.ToValue(conditionParamsAndValues));
 
                 string userId = jSonObject.User.ToValue(conditionParamsAndValues);
                 if (userId.IsNull())
@@ -137,11 +137,11 @@ namespace BLL.DataSourceManager
 
                 tableName = tableName.Replace("[", "").Replace("]", "");
 
-                if (alphaNumeric.IsMatch(tableName))
+                if (InvalidNameCharacters.IsMatch(tableName))
                     throw new McmsException("Liste adında geçersiz karakterler mevcut");
 
              
-                int effectedRow = 0;
+                int affectedRows = 0;
                 var hasTitle = conditionCollection["Title"] != null;
                 foreach (var model in parsedResult)
                 {
@@ -157,10 +157,10 @@ namespace BLL.DataSourceManager
                     }
                     else
                     {
-                        effectedRow++;
+                        affectedRows++;
                     }
                 }
-                result.Entity = effectedRow;
+                result.Entity = affectedRows;
             }
             catch (Exception ex)
             {
@@ -186,14 +186,14 @@ namespace BLL.DataSourceManager
 
                 var tableName = GetTableName(mainList.Name, true);
 
-                var siteLanugage = jSonObject.Columns.FirstOrDefault(i => GetColumnName(i.Name) == "SiteLanguageId");
+                var siteLanguage = jSonObject.Columns.FirstOrDefault(i => GetColumnName(i.Name) == "SiteLanguageId");
                 var contentIdInfo = jSonObject.Columns.FirstOrDefault(i => GetColumnName(i.Name) == "ContentId");
 
                 Guid siteLanguageId = Guid.Empty;
-                if (siteLanugage == null)
+                if (siteLanguage == null)
                     siteLanguageId = SettingContext.Current.DefaultSiteLanguageId;
-                else if (siteLanugage.Value.ToValue(conditionParamsAndValues).IsNotNull())
-                    siteLanguageId = Guid.Parse(siteLanugage.Value.ToValue(conditionParamsAndValues));
+                else if (siteLanguage.Value.ToValue(conditionParamsAndValues).IsNotNull())
+                    siteLanguageId = Guid.Parse(siteLanguage.Value.ToValue(conditionParamsAndValues));
 
                 string userId = jSonObject.User.ToValue(conditionParamsAndValues);
                 if (userId.IsNull())
@@ -281,15 +281,15 @@ namespace BLL.DataSourceManager
 
         private static string GetColumnName(string columnFullName)
         {
-            var indexOfStr = columnFullName.IndexOf('.');
-            if (indexOfStr <= 0)
-                return alphaNumeric.Replace(columnFullName, "");
+            var indexOfDot = columnFullName.IndexOf('.');
+            if (indexOfDot <= 0)
+                return InvalidNameCharacters.Replace(columnFullName, "");
 
-            string result = columnFullName.Substring(indexOfStr + 1, columnFullName.Length - 1 - indexOfStr);
+            string result = columnFullName.Substring(indexOfDot + 1, columnFullName.Length - 1 - indexOfDot);
             if (!result.Contains("[") || !result.Contains("]"))
                 result = "[" + result + "]";
 
-            result = alphaNumeric.Replace(result, "");
+            result = InvalidNameCharacters.Replace(result, "");
 
             return result;
         }
@@ -308,7 +308,7 @@ namespace BLL.DataSourceManager
                     result = result + TableExtensionName;
             }
 
-            if (alphaNumeric.IsMatch(result))
+            if (InvalidNameCharacters.IsMatch(result))
                 throw new McmsException("Liste adında geçersiz karakterler mevcut");
 
             if (!result.Contains("[") || !result.Contains("]"))

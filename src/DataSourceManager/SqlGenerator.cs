@@ -24,7 +24,7 @@ namespace BLL.DataSourceManager
 {
     public class SqlGenerator
     {
-        #region Contstant Field
+        #region Constant Fields
 
         private const string TableExtensionName = "History";
 
@@ -143,10 +143,10 @@ namespace BLL.DataSourceManager
         private OperationResult CreateStoredProcedureParams(NameValueCollection inParameters, String procedureName, List<DataSourceParameter> dataSourceParameters)
         {
             SqlParams.CommandType = CommandType.StoredProcedure;
-            foreach (var o in dataSourceParameters)
+            foreach (var parameter in dataSourceParameters)
             {
-                var data = inParameters[o.Name];
-                var nameValue = new NameValue(o.Name, data) { ParameterDirection = o.IsOut ? ParameterDirection.Output : ParameterDirection.Input };
+                var data = inParameters[parameter.Name];
+                var nameValue = new NameValue(parameter.Name, data) { ParameterDirection = parameter.IsOut ? ParameterDirection.Output : ParameterDirection.Input };
 
                 SqlParams.NameValues.Add(nameValue);
             }
@@ -222,12 +222,12 @@ namespace BLL.DataSourceManager
             var result = new OperationResult(ResultCode.Success);
 
             //Json Setting for string mismatch column name
-            var operationResult = new JsonSerializerSettings();
-            operationResult.Converters.Add(new StringConverter());
+            var jsonSettings = new JsonSerializerSettings();
+            jsonSettings.Converters.Add(new StringConverter());
 
             try
             {
-                JSonObject = JsonConvert.DeserializeObject<JSonObject>(dataSource.Query, operationResult);
+                JSonObject = JsonConvert.DeserializeObject<JSonObject>(dataSource.Query, jsonSettings);
 
                 InParameters = ((inParameters != null) && (inParameters.Count > 0)) ? inParameters : new NameValueCollection();
 
@@ -352,7 +352,7 @@ namespace BLL.DataSourceManager
             String distinct = null;
             if (JSonObject.Distinct)
             {
-                distinct = string.Format("DISTINCT ");
+                distinct = "DISTINCT ";
             }
 
             if (JSonObject.Limit == 0)
@@ -474,20 +474,20 @@ namespace BLL.DataSourceManager
 
             //Liste tablosu içinde parametrik data var mı
             var parametricListTable = false;
-            foreach (var o in ListOfTable)
+            foreach (var listTable in ListOfTable)
             {
                 List list = null;
-                foreach (var o2 in JSonObject.Lists)
+                foreach (var jsonList in JSonObject.Lists)
                 {
-                    o2.Name = o2.Name.Replace("[", "").Replace("]", "");
-                    if (o2.Name.Trim(new char[] { ']', '[', ' ' }) == o.TableName)
+                    jsonList.Name = jsonList.Name.Replace("[", "").Replace("]", "");
+                    if (jsonList.Name.Trim(new char[] { ']', '[', ' ' }) == listTable.TableName)
                     {
-                        list = o2;
+                        list = jsonList;
                         break;
                     }
                 }
 
-                if (list != null && o.ContainsVariable)
+                if (list != null && listTable.ContainsVariable)
                 {
                     parametricListTable = true;
                     break;
@@ -509,21 +509,21 @@ namespace BLL.DataSourceManager
             if (from.Count() > 1)
             {
                 bool isFirst = true;
-                foreach (var o in from)
+                foreach (var fromList in from)
                 {
                     if (isFirst)
                     {
                         isFirst = false;
                         continue;
                     }
-                    if (o.On.IsNull())
+                    if (fromList.On.IsNull())
                     {
                         result.ResultCode = ResultCode.ObjectNull;
                         result.Text = "Join ifadesinde ilişkilendirme yok";
                         return result;
                     }
 
-                    o.JoinType = JoinType.Inner;
+                    fromList.JoinType = JoinType.Inner;
                 }
             }
 
@@ -532,13 +532,13 @@ namespace BLL.DataSourceManager
             {
                 int i = 1;
                 var contentWhere = new List<List>();
-                foreach (var o in JSonObject.Lists)
+                foreach (var list in JSonObject.Lists)
                 {
-                    if (o.Name == "Content") continue;
+                    if (list.Name == "Content") continue;
 
                     string newName = "Content_" + i;
 
-                    var nameLiveBundleGuid = newName + ".LiveBundleGuid =" + o.Name + ".BundleGuid";
+                    var nameLiveBundleGuid = newName + ".LiveBundleGuid =" + list.Name + ".BundleGuid";
                     var nameIsDeleted = newName + ".IsDeleted";
 
                     contentWhere.Add(new List("Content", JoinType.Inner, nameLiveBundleGuid, newName));
@@ -565,12 +565,12 @@ namespace BLL.DataSourceManager
                 {
                     string[] onValues = list.On.Split(new string[] { "AND" }, StringSplitOptions.None);
                     StringBuilder newOnValues = new StringBuilder();
-                    foreach (string o in onValues)
+                    foreach (string onValue in onValues)
                     {
-                        if (!string.IsNullOrWhiteSpace(o))
+                        if (!string.IsNullOrWhiteSpace(onValue))
                         {
-                            string[] o1 = o.ToValue(InParameters).Split('=');
-                            var splitOnValue = o1.Select(i => i.Trim()).ToArray();
+                            string[] onParts = onValue.ToValue(InParameters).Split('=');
+                            var splitOnValue = onParts.Select(i => i.Trim()).ToArray();
                             string part1 = GetTableName(splitOnValue[0]) + "." + GetColumnName(splitOnValue[0]);
                             string part2 = GetTableName(splitOnValue[1]) + "." + GetColumnName(splitOnValue[1]);
 
@@ -586,16 +586,16 @@ namespace BLL.DataSourceManager
 
 
             //Sorting içinde tablo ismi yoksa liste içinde bulunmalı 
-            foreach (var st in JSonObject.Sorting)
+            foreach (var sort in JSonObject.Sorting)
             {
-                var tableNameForColumn = GetTableNameForColumn(st.Column);
+                var tableNameForColumn = GetTableNameForColumn(sort.Column);
 
                 if (tableNameForColumn.IsNull())
                 {
                     tableNameForColumn = from.First().Name;
                 }
 
-                st.Column = tableNameForColumn + "." + GetColumnName(st.Column);
+                sort.Column = tableNameForColumn + "." + GetColumnName(sort.Column);
             }
 
             //Columns içinde hiç column yok ise kullanılan liste içindeki columnlar yazılmalı
@@ -604,9 +604,9 @@ namespace BLL.DataSourceManager
             //Yukarıdaki örnekte NewLast... işlemlerini yapabilmek için columnlara ihtiyaç duyuyoruz
             if (!JSonObject.Columns.Any())
             {
-                foreach (var @from1 in JSonObject.Lists)
+                foreach (var list in JSonObject.Lists)
                 {
-                    var tableName = @from1.Name;
+                    var tableName = list.Name;
                     tableName = tableName.Replace("[", "");
                     tableName = tableName.Replace("]", "");
                     tableName = tableName.Trim();
@@ -867,7 +867,7 @@ namespace BLL.DataSourceManager
                     if (listTableNames.Contains(listTableName) || listTableName.Contains(TableExtensionName.ToLower()))
                     {
                         isListTable = true;
-                        break; ;
+                        break;
                     }
                 }
 
@@ -875,7 +875,7 @@ namespace BLL.DataSourceManager
             }
         }
 
-        #region SQL Formater Methods
+        #region SQL Formatter Methods
 
         private static String GetColumnName(String columnFullName)
         {
@@ -982,7 +982,6 @@ namespace BLL.DataSourceManager
         private String GetSelectFieldsForTemp()
         {
             string orderByTemp = GetSelectTempOrder();
-            var from = JSonObject.Lists.First(i => i.JoinType == JoinType.From);
 
             var select = new StringBuilder();
             foreach (var column in JSonObject.Columns)
