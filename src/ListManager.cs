@@ -137,24 +137,24 @@ namespace BLL
                         target.CreateNewTable(contentListInfo.TableName, contentListInfo.Type);
 
                         #region Liste Bilgileri Kaydediliyor
-                        var x = new MList();
-                        x.Title = contentListInfo.Title;
-                        x.Type = contentListInfo.Type;
-                        x.TableName = contentListInfo.TableName;
-                        x.IsVersionning = contentListInfo.IsVersionning;
-                        x.IsSystem = contentListInfo.IsSystem;
-                        x.IsReadOnly = contentListInfo.IsReadOnly;
-                        x.SortOrder = contentListInfo.SortOrder;
-                        x.IsDisabled = contentListInfo.IsDisabled;
-                        x.IsActive = contentListInfo.IsActive;
-                        x.CreatedBy = contentListInfo.CreatedBy;
-                        x.CreateDate = contentListInfo.CreateDate;
-                        x.UpdatedBy = contentListInfo.CreatedBy;
-                        x.UpdateDate = contentListInfo.CreateDate;
-                        target.Insert(x);
+                        var list = new MList();
+                        list.Title = contentListInfo.Title;
+                        list.Type = contentListInfo.Type;
+                        list.TableName = contentListInfo.TableName;
+                        list.IsVersionning = contentListInfo.IsVersionning;
+                        list.IsSystem = contentListInfo.IsSystem;
+                        list.IsReadOnly = contentListInfo.IsReadOnly;
+                        list.SortOrder = contentListInfo.SortOrder;
+                        list.IsDisabled = contentListInfo.IsDisabled;
+                        list.IsActive = contentListInfo.IsActive;
+                        list.CreatedBy = contentListInfo.CreatedBy;
+                        list.CreateDate = contentListInfo.CreateDate;
+                        list.UpdatedBy = contentListInfo.CreatedBy;
+                        list.UpdateDate = contentListInfo.CreateDate;
+                        target.Insert(list);
                         // The new Id is only available after Insert; every column and relation
                         // below hangs off it.
-                        contentListId = x.Id;
+                        contentListId = list.Id;
                         #endregion
 
                         #region  Liste için gerekli olan kolonlar ekleniyor

@@ -20,14 +20,14 @@ namespace BLL
             {
                 // InjectFrom copies same-named properties, so the view model must carry every
                 // field the stored Module needs.
-                Module modele = new Module();
-                modele.InjectFrom(module);
-                var result = bso.Insert(modele);
+                Module entity = new Module();
+                entity.InjectFrom(module);
+                var result = bso.Insert(entity);
                 if (result > 0)
                 {
                     // The Id is read back from the entity after Insert, because only the entity
                     // gets the stored key; the caller's model is returned with it.
-                    module.Id = modele.Id;
+                    module.Id = entity.Id;
                     return module;
                 }
                 // Null means Insert reported zero or fewer affected rows; callers must check for

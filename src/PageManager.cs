@@ -198,19 +198,19 @@ namespace BLL
         {
             using (PagePluginPropertyBso bso = new PagePluginPropertyBso())
             {
-                var modele = new PagePluginProperty();
-                modele.InjectFrom(pop);
+                var entity = new PagePluginProperty();
+                entity.InjectFrom(pop);
                 // UpdateDate is always stamped with local server time on insert, overriding any
                 // value from the view model.
-                modele.UpdateDate = DateTime.Now;
-                if (bso.Insert(modele) <= 0)
+                entity.UpdateDate = DateTime.Now;
+                if (bso.Insert(entity) <= 0)
                 {
                     return null;
                 }
 
                 // The generated Id is copied back so the caller can later address this property by
                 // it.
-                pop.Id = modele.Id;
+                pop.Id = entity.Id;
                 return pop;
             }
         }

@@ -22,7 +22,7 @@ namespace BLL
                         RoleViewModel role = new RoleViewModel();
                         role.InjectFrom(x);
                         return role;
-                    }).Cast<RoleViewModel>().ToList();
+                    }).ToList();
                 return result;
             }
         }
@@ -38,7 +38,7 @@ namespace BLL
                         RoleViewModel role = new RoleViewModel();
                         role.InjectFrom(x);
                         return role;
-                    }).Cast<RoleViewModel>().ToList();
+                    }).ToList();
                 return result;
             }
         }

@@ -125,8 +125,8 @@ namespace BLL
         {           
             using (var bso = new UserBSO())
             {
-                var userss = bso.GetAll(c => (c.IsActive == isActive && string.IsNullOrEmpty(userName)) || (c.Slug == userName)).ToList();
-                var users = userss.Select(x => new UserViewModel().InjectFrom(x)).Cast<UserViewModel>().ToList();
+                var entities = bso.GetAll(c => (c.IsActive == isActive && string.IsNullOrEmpty(userName)) || (c.Slug == userName)).ToList();
+                var users = entities.Select(x => new UserViewModel().InjectFrom(x)).Cast<UserViewModel>().ToList();
                 return users;
             }
         }

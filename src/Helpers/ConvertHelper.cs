@@ -15,8 +15,8 @@ namespace BLL.Helpers
 
             foreach (var c in normalized)
             {
-                var categ = System.Globalization.CharUnicodeInfo.GetUnicodeCategory(c);
-                switch (categ)
+                var category = System.Globalization.CharUnicodeInfo.GetUnicodeCategory(c);
+                switch (category)
                 {
                     // Unassigned code points are dropped and never become a separator.
                     case System.Globalization.UnicodeCategory.OtherNotAssigned:
