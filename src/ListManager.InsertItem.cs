@@ -314,11 +314,11 @@ namespace BLL
 
                                                 if (listColumn.IsStoredInDb)
                                                 {
-                                                    byte[] f = null;
+                                                    byte[] fileBytes = null;
                                                     Stream stream = files[listColumn.FieldName].InputStream;
                                                     BinaryReader br = new BinaryReader(stream);
-                                                    f = br.ReadBytes(files[listColumn.FieldName].ContentLength);
-                                                    cmd.Parameters.AddWithValue(listColumn.Id.ToString(), f);
+                                                    fileBytes = br.ReadBytes(files[listColumn.FieldName].ContentLength);
+                                                    cmd.Parameters.AddWithValue(listColumn.Id.ToString(), fileBytes);
                                                     br.Close();
                                                     br.Dispose();
                                                     stream.Close();
